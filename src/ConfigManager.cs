@@ -168,9 +168,8 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 			DisconnectFromDevice(null, null);
 		}
 		tcpClient.CloseConnection();
-		// udpClient is only created once a connection succeeds. If none was ever made it is still
-		// null here.
-		udpClient.StopListening();
+		// udpClient is only created once a connection succeeds, so it may still be null here.
+		udpClient?.StopListening();
 	}
 
 	public void SetUdpListeningPort(InputField inputField)
@@ -383,7 +382,7 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 		startStopButton.GetComponentInChildren<Text>().text = LocaleDropdown.GetString("starting");
 	}
 
-	public void StopDevice(bool park, Action onSuccess = null, Action<String> onError = null)
+	public void StopDevice(bool park = false, Action onSuccess = null, Action<String> onError = null)
 	{
 		if (state == ConfigState.Started || state == ConfigState.Calibrating || state == ConfigState.Parked || state == ConfigState.Rocking) {
 			callBacks.stopSuccess = onSuccess;
@@ -1504,7 +1503,7 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 
 	public void RestartApplication()
 	{
-		udpClient.StopListening();
+		udpClient?.StopListening();
 		tcpClient.CloseConnection();
 		StartCoroutine(CoroutineUtils.DelaySeconds(() =>
 		{

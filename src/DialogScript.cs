@@ -32,7 +32,7 @@ public class DialogScript : MonoBehaviour {
     /// Each call replaces the pending callbacks, so an earlier unanswered dialog loses its
     /// handlers.
     /// </summary>
-    public void Show(string question, CustomAction yes, UnityEngine.Events.UnityAction no, bool input = false)
+    public void Show(string question, CustomAction yes, UnityEngine.Events.UnityAction no = null, bool input = false)
     {
 
         this.yes = yes;

@@ -59,7 +59,7 @@ public class NetworkDiscoveryScript : MonoBehaviour
         try
         {
             EmptyList();
-            udpClient = new UdpClient();
+            udpClient = new UdpClient(0);
             Debug.Log("STARTED DISCOVERY");
             disc = StartCoroutine(SearchForDevices());
             StartListeningToMessages();

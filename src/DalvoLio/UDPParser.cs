@@ -112,7 +112,7 @@ namespace DalvoLio
 		}
 
 		private void ParseYAW2(string message) {
-			if (message.StartsWith("SY[") && message.EndsWith("]") && config.State != ConnectionState.Disconnected && config.Device != null) {
+			if (message.StartsWith("SY[") && message.EndsWith("]") && config.State != ConfigState.Initial && config.Device != null) {
 				// Splitting on both brackets puts each bracketed value at an odd index, so
 				// "SY[1]SP[2]" gives sArray[1] "1" and sArray[3] "2". Order: 1, 3, 5 device yaw,
 				// pitch and roll; 7, 9, 11 game yaw, pitch and roll; 13 speeds; 15 pwms; 17 debug
@@ -177,7 +177,7 @@ namespace DalvoLio
 		}
 
 		private void ParseYAW1(string message) {
-			if (message.StartsWith("SY[") && message.EndsWith("]") && config.State != ConnectionState.Disconnected && config.Device != null) {
+			if (message.StartsWith("SY[") && message.EndsWith("]") && config.State != ConfigState.Initial && config.Device != null) {
 				string[] sArray = message.Split('[', ']');
 				float euler;
 

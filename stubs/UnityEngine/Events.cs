@@ -1,0 +1,39 @@
+// Stands in for the Unity engine: UnityEngine.Events (UnityEvent, UnityAction).
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Events
+{
+	public delegate void UnityAction();
+	public delegate void UnityAction<T0>(T0 arg0);
+
+	public abstract class UnityEventBase
+	{
+		internal List<Delegate> calls = new List<Delegate>();
+		public void RemoveAllListeners() => calls.Clear();
+
+		// A copied object gets its own event holding the same listeners.
+		internal UnityEventBase Copy()
+		{
+			var c = (UnityEventBase)MemberwiseClone();
+			c.calls = new List<Delegate>(calls);
+			return c;
+		}
+	}
+
+	[Serializable]
+	public class UnityEvent : UnityEventBase
+	{
+		public void AddListener(UnityAction call) => calls.Add(call);
+		public void RemoveListener(UnityAction call) => calls.Remove(call);
+		public void Invoke() { foreach (UnityAction a in calls.ToArray()) a(); }
+	}
+
+	[Serializable]
+	public class UnityEvent<T0> : UnityEventBase
+	{
+		public void AddListener(UnityAction<T0> call) => calls.Add(call);
+		public void RemoveListener(UnityAction<T0> call) => calls.Remove(call);
+		public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in calls.ToArray()) a(arg0); }
+	}
+}

@@ -1,0 +1,5 @@
+// Stands in for the SimpleJSON library: only the namespace is imported by the app.
+namespace SimpleJSON
+{
+	public class JSONNode { }
+}
