@@ -213,10 +213,9 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 				if (this.udpClient != null) {
 					this.udpClient.StopListening ();
 				}
-				// A saved port overrides the default. Note that check-in and heartbeat announce
-				// the field value, which SetUdpListeningPort keeps in step with the saved port.
-				var listeningPort = PlayerPrefs.GetInt("UDP_LISTENING_PORT", this.udpListeningPort);
-				this.udpClient = new YawUDPClient (listeningPort);
+				// A saved port overrides the default; check-in and heartbeat announce this field.
+				this.udpListeningPort = PlayerPrefs.GetInt("UDP_LISTENING_PORT", this.udpListeningPort);
+				this.udpClient = new YawUDPClient (this.udpListeningPort);
 				this.udpClient.udpDelegate = this;
 				this.udpClient.StartListening ();
 
@@ -600,9 +599,11 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 			{
 				// The tilt slider ranges depend on the device type. They are set here, after the
 				// type is known, so later limit replies are clamped to the right range.
+				sliderCallbackShouldBeTriggered = false;
 				this.rollLimitSlider.maxValue = 20;
 				this.pitchForwardSlider.maxValue = 15;
 				this.pitchBackSlider.maxValue = 55;
+				sliderCallbackShouldBeTriggered = true;
 
                 try
                 {
@@ -812,7 +813,8 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 				}
 
 				bool limitEnabled = Commands.ByteArrayToBool(data, 1);
-				yawToggle.isOn = limitEnabled;
+				yawToggle.SetIsOnWithoutNotify(limitEnabled);
+				yawReturnSlider.interactable = yawLimitSlider.interactable = limitEnabled;
 
 				break;
 
@@ -823,7 +825,7 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 				}
 
 				bool enabled = Commands.ByteArrayToBool(data, 1);
-				buzzerToggle.isOn = enabled;
+				buzzerToggle.SetIsOnWithoutNotify(enabled);
 				vibrationDisabledWarningOnSlider.SetActive(!enabled);
 
 				if (device.DeviceType == DeviceType.YAW2)
@@ -1006,7 +1008,7 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 				{
 					break;
 				}
-				calibrationNeeded = data[1] != 0;
+				device.CalibrationNeeded = data[1] != 0;
 				break;
 			case Commands.LICENSE_ACTIVATE_ID:
 				{

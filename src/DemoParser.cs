@@ -247,7 +247,7 @@ public class DemoParser : MonoBehaviour
         DisableSliders();
         
         
-        testRide.GetComponentInChildren<Text>().text = "TEST RIDE";
+        testRide.GetComponentInChildren<Text>(true).text = "TEST RIDE";
         manual.gameObject.SetActive(true);
         testRide.gameObject.SetActive(true);
         random.gameObject.SetActive(true);
