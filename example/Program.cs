@@ -26,7 +26,7 @@ public static class Program
 
 		Scene.Register();
 		Scene.Build();
-		Console.WriteLine("Commands: show [path] | set <path> <value> | <path> <Method> [args] | drag <row> <target row> | wait <s> | quit");
+		Console.WriteLine("Commands: show [path] | set <path> <value> | <path> <Method> [args] | drag <row> <target row> | click <button> | wait <s> | quit");
 		while (!PlayerLoop.QuitRequested)
 		{
 			PlayerLoop.Run(1f / 30);
@@ -69,6 +69,9 @@ public static class Program
 			case "drag":
 				Drag(Find(words[1]), Find(words[2]));
 				return "";
+			case "click":
+				Find(words[1]).GetComponent<Button>().onClick.Invoke();
+				return "";
 		}
 		var go = Find(words[0]);
 		var args = words.Skip(2).ToArray();
@@ -98,9 +101,16 @@ public static class Program
 		return System.Convert.ChangeType(arg, type, CultureInfo.InvariantCulture);
 	}
 
-	// A path names an object by the names show prints; a trailing part of a path is enough.
+	// A path names an object by the names show prints; a trailing part of a path is enough; "<path>/N" is its Nth child (N counts from 0).
 	public static GameObject Find(string path)
 	{
+		var parts = path.Split('/');
+		int k = Array.FindIndex(parts, p => p.Length > 0 && p.All(char.IsDigit));
+		if (k > 0)
+		{
+			var row = Find(string.Join("/", parts.Take(k))).transform.GetChild(int.Parse(parts[k]));
+			return k + 1 < parts.Length ? row.Find(string.Join("/", parts.Skip(k + 1))).gameObject : row.gameObject;
+		}
 		var all = Roots().SelectMany(r => r.GetComponentsInChildren<Transform>(true)).Where(t => t.root.name != "Prefabs");
 		var found = all.Where(t => t.gameObject.activeInHierarchy).Concat(all).FirstOrDefault(t => Path(t) == path || Path(t).EndsWith("/" + path));
 		if (found == null)
@@ -126,8 +136,6 @@ public static class Program
 		}
 		else if (go.GetComponent<Dropdown>() is Dropdown d)
 			d.value = int.Parse(value);
-		else if (go.GetComponent<TMP_Dropdown>() is TMP_Dropdown td)
-			td.value = int.Parse(value);
 		else
 			throw new Exception(go.name + " takes no value");
 	}
@@ -168,7 +176,6 @@ public static class Program
 				case Toggle x: text.Append(x.isOn ? " [x]" : " [ ]"); break;
 				case InputField x: text.Append(" [").Append(x.text).Append(']'); break;
 				case Dropdown x: text.Append(" <").Append(x.options.Count > x.value ? x.options[x.value].text : "").Append('>'); break;
-				case TMP_Dropdown x: text.Append(" <").Append(x.options.Count > x.value ? x.options[x.value].text : "").Append('>'); break;
 				case Button x: text.Append(x.interactable ? " (button)" : " (button, off)"); break;
 				case Image x when t.GetComponent<Button>() != null || x.fillAmount < 1: text.Append(" colour ").Append(x.color).Append(x.fillAmount < 1 ? " fill " + x.fillAmount : ""); break;
 				case Animator x when x.State != null: text.Append(" anim:").Append(x.State); break;

@@ -96,6 +96,7 @@ public static class Scene
 		modeButton.tag = "ModeButton";
 		Link(modeButton.GetComponent<ModeButtonComponents>(), "img", modeButton.GetComponent<Image>());
 		Link(Get<ControlSettingsManager>(), "ListItemPrefab", modeButton);
+		Add(Child(Get<ControlSettingsManager>().gameObject, "scrollViewContent"), typeof(RectTransform));
 		Link(Get<ControlSettingsManager>(), "buttonTag", "ModeButton");
 		var colorButton = Child(prefabs, "buttonPrefab");
 		Add(colorButton, typeof(RectTransform), typeof(Image), typeof(DragOrderObject), typeof(LEDColorButton));
@@ -118,6 +119,16 @@ public static class Scene
 		}
 		Ranges();
 		Events();
+		// TempManager shows and hides the power-reduced text's parent panel.
+		Find(config, "reducedPowerText").transform.SetParent(Child(config.gameObject, "reducedPowerPanel").transform);
+		// Panels that the scene holds hidden, and what belongs inside them.
+		foreach (var (owner, panel, parts) in new (Component, string, string[])[] { (Get<ErrorScreen>(), "errorPanel", new[] { "bg", "title", "message" }),
+			(Get<FullscreenLoad>(), "panel", new[] { "text", "cancelButton" }) })
+			foreach (var part in parts)
+				Find(owner, part).transform.SetParent(Find(owner, panel).transform);
+		foreach (var (owner, panel) in new (Component, string)[] { (Get<ErrorScreen>(), "errorPanel"), (Get<FullscreenLoad>(), "panel"), (config, "saving"),
+			(Get<Setup>(), "blePanel"), (Get<TestMode>(), "wrapper"), (Get<TestMode>(), "blocker"), (Get<HeartbeatManager>(), "gameEngineButton") })
+			Find(owner, panel).SetActive(false);
 
 		foreach (var r in roots.Where(r => r != prefabs && r.name != "ColorPicker"))
 			r.SetActive(true);
@@ -155,6 +166,7 @@ public static class Scene
 		Range(config, "pitchForwardSlider", 0, 35, 20);
 		Range(config, "pitchBackSlider", 0, 35, 20);
 		Range(config, "vibrationLimitSlider", 0, 255, 0);
+		Range(Get<TempManager>(), "pwmFactorSlider", 0, 100, 100);
 		foreach (var n in new[] { "maxPowerSlider", "yawLimitSlider", "rollLimitSlider", "pitchForwardSlider", "pitchBackSlider" })
 			Find(config, n).GetComponent<Slider>().wholeNumbers = true;
 		Recommend(config, "maxPowerSlider", 80);
@@ -183,7 +195,12 @@ public static class Scene
 		Options(Get<HeartbeatManager>(), "timeoutDropdown", "Off", "10s", "20s", "30s", "60s");
 		Options(Get<SmartplugDiscovery>(), "state", Enum.GetNames(typeof(SmartplugType)));
 		foreach (var s in Get<UDPParser>().GetType().GetField("pwmSliders", Flags).GetValue(Get<UDPParser>()) as ExtendedSlider[])
+		{
 			s.GetComponent<Slider>().maxValue = 255;
+			Link(s, "lerpColor", true);
+			Link(s, "baseColor", Color.green);
+			Link(s, "highColor", Color.red);
+		}
 	}
 
 	// The UI events the scene file wires to script methods that nothing else calls.
@@ -208,7 +225,9 @@ public static class Scene
 		Child(password.gameObject, "showPassword").AddComponent<Toggle>().onValueChanged.AddListener(password.ShowPassword);
 		var info = Child(Get<StatusBar>().gameObject, "infoButton");
 		Add(info, typeof(Button));
-		Link(info.AddComponent<ShowNotifInfo>(), "text", "notif_info");
+		var notif = info.AddComponent<ShowNotifInfo>();
+		Link(notif, "text", "notif_info");
+		Wire(notif);
 		Find(Get<HeartbeatManager>(), "timeoutDropdown").GetComponent<Dropdown>().onValueChanged.AddListener(Get<HeartbeatManager>().TimeoutDropdownSelected);
 		var interval = Get<IntervalControl>();
 		foreach (var n in new[] { "telemetrySlider", "udpSlider" })
@@ -225,6 +244,11 @@ public static class Scene
 		foreach (var n in new[] { "repetition", "speed" })
 			Find(led, n).GetComponent<Slider>().onValueChanged.AddListener(v => led.Send());
 		Find(led, "errorIndication").GetComponent<TMP_Dropdown>().onValueChanged.AddListener(v => led.Send());
+		// The picker's ok button closes it and sends the LED settings: the pick callbacks only change the page.
+		var ok = Child(Get<ColorPicker>().gameObject, "ok");
+		Add(ok, typeof(Button));
+		ok.GetComponent<Button>().onClick.AddListener(Get<ColorPicker>().Ok);
+		ok.GetComponent<Button>().onClick.AddListener(led.Send);
 		var demo = Get<DemoParser>();
 		Find(demo, "interpolateDropdown").GetComponent<TMP_Dropdown>().onValueChanged.AddListener(v => demo.InterpolateTimeChanged());
 		foreach (var n in new[] { "yaw", "pitch", "roll" })
@@ -284,12 +308,7 @@ public static class Scene
 
 	static void Options(Component c, string field, params string[] texts)
 	{
-		var go = Find(c, field);
-		var d = go.GetComponent<Dropdown>();
-		if (d != null)
-			d.options = texts.Select(t => new Dropdown.OptionData(t)).ToList();
-		else
-			go.GetComponent<TMP_Dropdown>().options = texts.Select(t => new TMP_Dropdown.OptionData(t)).ToList();
+		Find(c, field).GetComponent<Dropdown>().options = texts.Select(t => new Dropdown.OptionData(t)).ToList();
 	}
 
 	// Serialized fields left empty get what the scene would hold: the scene's script of that type, or
@@ -300,7 +319,7 @@ public static class Scene
 		{
 			foreach (var f in type.GetFields(Flags | BindingFlags.DeclaredOnly))
 			{
-				if (!(f.IsPublic || f.GetCustomAttribute<SerializeField>() != null) || f.IsInitOnly || f.IsNotSerialized)
+				if (!(f.IsPublic || f.GetCustomAttribute<SerializeField>() != null) || f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute)))
 					continue;
 				var value = f.GetValue(c);
 				if (f.FieldType.IsArray && value == null && arraySizes.TryGetValue(f.Name, out int size))
