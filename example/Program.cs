@@ -40,7 +40,9 @@ public static class Program
 				break;
 			try
 			{
-				Console.WriteLine(Run(command));
+				var answer = Run(command);
+				if (answer != "")
+					Console.WriteLine(answer);
 			}
 			catch (Exception e)
 			{
