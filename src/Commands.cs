@@ -312,7 +312,7 @@ public static class Commands
 	public static byte[] TELEMETRY_UPLOAD(string file, string message = "") { return Variable(TELEMETRY_UPLOAD_ID, file + ";" + message); }
 
 	// Writes int, float, bool, byte, string and byte[] values after the id
-	static byte[] Build(byte id, params object[] values)
+	public static byte[] Build(byte id, params object[] values)
 	{
 		List<byte> bytes = new List<byte> { id };
 		foreach (object item in values)
@@ -346,7 +346,7 @@ public static class Commands
 	}
 
 	// Inserts the total length at index 1
-	static byte[] Variable(byte id, params object[] values)
+	public static byte[] Variable(byte id, params object[] values)
 	{
 		List<byte> bytes = new List<byte>(Build(id, values));
 		bytes.Insert(1, (byte)(bytes.Count + 1));
@@ -363,7 +363,7 @@ public static class Commands
 	}
 
 	// Zero-padded or cut to length
-	static byte[] Padded(string text, int length)
+	public static byte[] Padded(string text, int length)
 	{
 		byte[] bytes = new byte[length];
 		byte[] ascii = Encoding.ASCII.GetBytes(text);

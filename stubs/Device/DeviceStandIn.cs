@@ -488,38 +488,15 @@ public class DeviceStandIn
 		}
 	}
 
-	static byte[] Bytes(byte id, params object[] values)
-	{
-		var bytes = new List<byte> { id };
-		foreach (object value in values)
-		{
-			if (value is string s)
-				bytes.AddRange(Encoding.ASCII.GetBytes(s));
-			else if (value is float f)
-				bytes.AddRange(BitConverter.GetBytes(BitConverter.SingleToInt32Bits(f)).Reverse());
-			else
-				bytes.Add(Convert.ToByte(value));
-		}
-		return bytes.ToArray();
-	}
-
-	// With the length byte at index 1
-	static byte[] Variable(byte id, params object[] values)
-	{
-		var bytes = new List<byte>(Bytes(id, values));
-		bytes.Insert(1, (byte)(bytes.Count + 1));
-		return bytes.ToArray();
-	}
-
 	void Error(byte severity, string text)
 	{
-		Reply(Variable(Commands.ERROR_ID, severity, text));
+		Reply(Commands.Variable(Commands.ERROR_ID, severity, text));
 	}
 
 	void Message(byte type, string key)
 	{
 		Console.WriteLine("-> MESSAGE " + key);
-		Reply(Variable(Commands.ERROR_MSG_ID, type, key));
+		Reply(Commands.Variable(Commands.ERROR_MSG_ID, type, key));
 	}
 
 	static string Text(byte[] data, int index)
@@ -551,7 +528,7 @@ public class DeviceStandIn
 	{
 		string edition = Type == DeviceType.YAW2 ? Edition.ToString() : Edition == DeviceEdition.PLATFORM ? "1" : "0";
 		string type = Type == DeviceType.YAW2 ? "YAWDEVICE2" : "YAWDEVICE";
-		return Variable(Commands.CHECK_IN_ID, (InGame ? "RESERVED" : "AVAILABLE") + ";" + Firmware + ";" + edition + ";" + SimStatus() + ";" + (InGame ? "Game " + gamePeer.Address : "") + ";" + type);
+		return Commands.Variable(Commands.CHECK_IN_ID, (InGame ? "RESERVED" : "AVAILABLE") + ";" + Firmware + ";" + edition + ";" + SimStatus() + ";" + (InGame ? "Game " + gamePeer.Address : "") + ";" + type);
 	}
 
 	void SetStatus(string status, double seconds = 0)
@@ -794,23 +771,23 @@ public class DeviceStandIn
 				}
 			case Commands.GET_SYSTEM_INFO_ID:
 				Log("GET_SYSTEM_INFO");
-				Reply(Bytes(Commands.SYSTEM_INFO_ID, $"Name: {Name};Type: {Type};Firmware: {Firmware};MAC address: {Mac};Uniboard sw: {UniboardVersion[0]},{UniboardVersion[1]};IP address: {LocalAddress()};Uptime: {(int)(DateTime.Now - started).TotalSeconds} s;Control mode: {Modes.FirstOrDefault(m => m.Id == CurrentMode)?.Name}"));
+				Reply(Commands.Build(Commands.SYSTEM_INFO_ID, $"Name: {Name};Type: {Type};Firmware: {Firmware};MAC address: {Mac};Uniboard sw: {UniboardVersion[0]},{UniboardVersion[1]};IP address: {LocalAddress()};Uptime: {(int)(DateTime.Now - started).TotalSeconds} s;Control mode: {Modes.FirstOrDefault(m => m.Id == CurrentMode)?.Name}"));
 				break;
 			case Commands.GET_SIMULATOR_STATE_ID:
 				Log("GET_SIMULATOR_STATE");
-				Reply(Bytes(Commands.DEVICE_INFO_ID, 0, $"{Type};3DOF;{Firmware};{(Occupied ? 1 : 0)};{(CalibrationNeeded ? 1 : 0)}"));
+				Reply(Commands.Build(Commands.DEVICE_INFO_ID, (byte)0, $"{Type};3DOF;{Firmware};{(Occupied ? 1 : 0)};{(CalibrationNeeded ? 1 : 0)}"));
 				break;
 			case Commands.GET_WIFI_STRENGTH_ID:
 				Log("GET_WIFI_STRENGTH");
-				Reply(Variable(Commands.WIFI_STRENGTH_ID, WifiStrength, $"SimNet;{LocalAddress()};6"));
+				Reply(Commands.Variable(Commands.WIFI_STRENGTH_ID, WifiStrength, $"SimNet;{LocalAddress()};6"));
 				break;
 			case Commands.CPUINFO_REQUEST_ID:
 				Log("CPU_TEMPERATURE request");
-				Reply(Bytes(Commands.CPUINFO_COMMAND_ID, (byte)MotorTemps[0], (byte)MotorTemps[1], (byte)(Type == DeviceType.YAW1 ? MotorTemps[2] : 0), (byte)CpuTemp, PwmFactor()));
+				Reply(Commands.Build(Commands.CPUINFO_COMMAND_ID, (byte)MotorTemps[0], (byte)MotorTemps[1], (byte)(Type == DeviceType.YAW1 ? MotorTemps[2] : 0), (byte)CpuTemp, PwmFactor()));
 				break;
 			case Commands.SENSORSTAT_REQUEST_ID:
 				Log("SENSOR_STATUS request");
-				Reply(Bytes(Commands.SENSORSTAT_COMMAND_ID, $"IMU: {(TrackerLost ? "LOST" : "OK")};Emergency switch: {(EmergencySwitch ? "PRESSED" : "released")};Encoder: {(Traction[0] > 0 ? "OK" : "none")};Motor temperatures: {string.Join(", ", MotorTemps.Select(t => (int)t))} C;Seat occupied: {(Occupied ? "yes" : "no")}"));
+				Reply(Commands.Build(Commands.SENSORSTAT_COMMAND_ID, $"IMU: {(TrackerLost ? "LOST" : "OK")};Emergency switch: {(EmergencySwitch ? "PRESSED" : "released")};Encoder: {(Traction[0] > 0 ? "OK" : "none")};Motor temperatures: {string.Join(", ", MotorTemps.Select(t => (int)t))} C;Seat occupied: {(Occupied ? "yes" : "no")}"));
 				break;
 			case Commands.TELEMETRY_REQUEST_ID:
 				Log("TELEMETRY_REQUEST page " + d[1]);
@@ -904,7 +881,7 @@ public class DeviceStandIn
 
 	void ReplyTelemetry(int page)
 	{
-		Reply(Bytes(Commands.GET_ZOH_DATA_ID, TelemetryAutosave ? 1 : 0, string.Join(";", TelemetryFiles.Skip(page * TELEMETRY_PAGE).Take(TELEMETRY_PAGE))));
+		Reply(Commands.Build(Commands.GET_ZOH_DATA_ID, TelemetryAutosave, string.Join(";", TelemetryFiles.Skip(page * TELEMETRY_PAGE).Take(TELEMETRY_PAGE))));
 	}
 
 	void ReplyModes()
@@ -913,14 +890,9 @@ public class DeviceStandIn
 		foreach (ControlModeStandIn mode in Modes)
 		{
 			list.Add(mode.Id);
-			list.Add(Padded(mode.Name));
+			list.Add(Commands.Padded(mode.Name, 15));
 		}
-		Reply(Variable(Commands.GET_ALL_MODES_ID, list.ToArray()), Commands.SET_GAME_MODE(CurrentMode));
-	}
-
-	static string Padded(string name)
-	{
-		return name.Length >= 15 ? name.Substring(0, 15) : name.PadRight(15, '\0');
+		Reply(Commands.Variable(Commands.GET_ALL_MODES_ID, list.ToArray()), Commands.SET_GAME_MODE(CurrentMode));
 	}
 
 	static byte[] Details(ControlModeStandIn m)
