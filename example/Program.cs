@@ -113,15 +113,12 @@ public static class Program
 			var row = Find(string.Join("/", parts.Take(k))).transform.GetChild(int.Parse(parts[k]));
 			return k + 1 < parts.Length ? row.Find(string.Join("/", parts.Skip(k + 1))).gameObject : row.gameObject;
 		}
-		var all = Roots().SelectMany(r => r.GetComponentsInChildren<Transform>(true)).Where(t => t.root.name != "Prefabs");
+		var all = Scene.Roots.SelectMany(r => r.GetComponentsInChildren<Transform>(true));
 		var found = all.Where(t => t.gameObject.activeInHierarchy).Concat(all).FirstOrDefault(t => Path(t) == path || Path(t).EndsWith("/" + path));
 		if (found == null)
 			throw new Exception("no object " + path);
 		return found.gameObject;
 	}
-
-	static GameObject[] Roots() => new[] { "ActionBus", "ConfigManager", "ErrorScreen", "DialogScript", "FullscreenLoad", "StatusBar", "NotifyIcons", "ColorPicker", "EventSystem", "ScreenManager" }
-		.Select(GameObject.Find).Where(g => g != null).ToArray();
 
 	static string Path(Transform t) => t.parent == null ? t.name : Path(t.parent) + "/" + t.name;
 
@@ -158,7 +155,7 @@ public static class Program
 	public static string Show(GameObject from)
 	{
 		var text = new StringBuilder();
-		foreach (var go in from == null ? Roots() : new[] { from })
+		foreach (var go in from == null ? Scene.Roots : new[] { from }.ToList())
 			Show(go.transform, 0, text);
 		return text.ToString().TrimEnd();
 	}

@@ -20,6 +20,8 @@ public static class Scene
 		{ "pwmSliders", 3 }, { "toEnableWhenInGame", 1 }, { "toEnableWhenStarted", 1 }, { "cameras", 3 },
 	};
 	static GameObject prefabs;
+	// The scene's root objects, as the start finds its paths under them.
+	public static List<GameObject> Roots { get; private set; }
 	static bool placing;
 
 	public static void Register()
@@ -77,8 +79,6 @@ public static class Scene
 		var content = Child(Child(Get<LEDScript>().gameObject, "LEDColorScroll"), "content");
 		content.AddComponent<DragOrderContainer>();
 		Link(Get<LEDScript>(), "content", content.transform);
-		foreach (var page in new[] { "licenseWindow" })
-			Child(config.gameObject, page).SetActive(false);
 
 		// Templates: prefabs the scripts instantiate, and in-list samples kept inactive.
 		var deviceList = Child(discovery, "devices");
@@ -105,12 +105,11 @@ public static class Scene
 		Settings();
 		placing = false;
 		roots.Add(screens);
-		roots.Add(prefabs);
 		var wired = new HashSet<Component>();
 		for (bool more = true; more;)
 		{
 			more = false;
-			foreach (var c in roots.SelectMany(r => r.GetComponentsInChildren<MonoBehaviour>(true)).Where(c => !wired.Contains(c)).ToList())
+			foreach (var c in roots.Append(prefabs).SelectMany(r => r.GetComponentsInChildren<MonoBehaviour>(true)).Where(c => !wired.Contains(c)).ToList())
 			{
 				wired.Add(c);
 				Wire(c);
@@ -126,12 +125,13 @@ public static class Scene
 			(Get<FullscreenLoad>(), "panel", new[] { "text", "cancelButton" }) })
 			foreach (var part in parts)
 				Find(owner, part).transform.SetParent(Find(owner, panel).transform);
-		foreach (var (owner, panel) in new (Component, string)[] { (Get<ErrorScreen>(), "errorPanel"), (Get<FullscreenLoad>(), "panel"), (config, "saving"),
+		foreach (var (owner, panel) in new (Component, string)[] { (Get<ErrorScreen>(), "errorPanel"), (Get<FullscreenLoad>(), "panel"), (config, "saving"), (config, "licenseWindow"),
 			(Get<Setup>(), "blePanel"), (Get<TestMode>(), "wrapper"), (Get<TestMode>(), "blocker"), (Get<HeartbeatManager>(), "gameEngineButton") })
 			Find(owner, panel).SetActive(false);
 
-		foreach (var r in roots.Where(r => r != prefabs && r.name != "ColorPicker"))
+		foreach (var r in roots.Where(r => r.name != "ColorPicker"))
 			r.SetActive(true);
+		Roots = roots;
 	}
 
 	// Colours, texts and flags the scene file sets on the scripts.
@@ -247,8 +247,9 @@ public static class Scene
 		// The picker's ok button closes it and sends the LED settings: the pick callbacks only change the page.
 		var ok = Child(Get<ColorPicker>().gameObject, "ok");
 		Add(ok, typeof(Button));
-		ok.GetComponent<Button>().onClick.AddListener(Get<ColorPicker>().Ok);
-		ok.GetComponent<Button>().onClick.AddListener(led.Send);
+		var okClick = ok.GetComponent<Button>().onClick;
+		okClick.AddListener(Get<ColorPicker>().Ok);
+		okClick.AddListener(led.Send);
 		var demo = Get<DemoParser>();
 		Find(demo, "interpolateDropdown").GetComponent<TMP_Dropdown>().onValueChanged.AddListener(v => demo.InterpolateTimeChanged());
 		foreach (var n in new[] { "yaw", "pitch", "roll" })
@@ -341,9 +342,7 @@ public static class Scene
 
 	static object Make(Component owner, string name, Type type)
 	{
-		if (type.IsSubclassOf(typeof(UnityEventBase)) || type == typeof(UnityEvent))
-			return Activator.CreateInstance(type);
-		if (type == typeof(Texture) || type == typeof(Material))
+		if (type.IsSubclassOf(typeof(UnityEventBase)) || type == typeof(Texture) || type == typeof(Material))
 			return Activator.CreateInstance(type);
 		if (typeof(Component).IsAssignableFrom(type) && type.Assembly == typeof(ConfigManager).Assembly && scripts.TryGetValue(type, out var script))
 			return script;
