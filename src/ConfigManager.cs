@@ -179,7 +179,7 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 			// Ports 1025 to 65534 only. Other input is ignored, and the current listener keeps
 			// running.
 			if(value > 1024 && value < 65535){
-				this.udpClient.StopListening();
+				this.udpClient?.StopListening();
 				this.udpListeningPort = value;
 				this.udpClient = new YawUDPClient(this.udpListeningPort);
 				this.udpClient.udpDelegate = this;
@@ -205,6 +205,11 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 			UnityAction disconnect = () => {
 				SetState(ConfigState.Initial);
 				tcpClient.StopConnecting();
+				if (callbackTimeouts.connectingTimeout != null)
+				{
+					StopCoroutine(callbackTimeouts.connectingTimeout);
+					callbackTimeouts.connectingTimeout = null;
+				}
 			};
 			FullscreenLoad.Show(LocaleDropdown.GetString("connecting"), 0f, null, true, disconnect);
 			DeviceCheckedIn = false;
@@ -814,7 +819,8 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 
 				bool limitEnabled = Commands.ByteArrayToBool(data, 1);
 				yawToggle.SetIsOnWithoutNotify(limitEnabled);
-				yawReturnSlider.interactable = yawLimitSlider.interactable = limitEnabled;
+				yawReturnSlider.interactable = limitEnabled;
+				yawLimitSlider.interactable = limitEnabled;
 
 				break;
 

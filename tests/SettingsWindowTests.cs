@@ -37,6 +37,10 @@ public class SettingsWindowTests
 		app.Run("TractionControl Send");
 		app.Until(() => app.Device.Traction[2] == 0);
 		Assert.Equal(new byte[] { 40, 80, 0, 2 }, app.Device.Traction);
+		app.Run("set offsetIncrease 9");
+		app.Run("TractionControl Send");
+		app.Until(() => On(app, "TractionControl/toggle"));
+		Assert.Equal("9", F(app, "offsetIncrease"));
 
 		var file = Path.GetTempFileName();
 		File.WriteAllText(file, "encoder=30,70,6,3\n");

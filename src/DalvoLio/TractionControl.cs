@@ -63,7 +63,7 @@ namespace DalvoLio
 
 			NotifyIcons.Instance.Trc(!IsOn());
 
-			toggle.isOn = IsOn();
+			toggle.SetIsOnWithoutNotify(IsOn());
 		}
 
 		public bool IsOn() {
