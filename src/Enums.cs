@@ -33,7 +33,7 @@ public interface ControllerModesDelegate
 
 public static class EnumExtensions
 {
-	// "3", "3DOF" or "DOF_3" give DOF_3; anything else gives DOF_3
+	// The digits name the DOFs ("2", "2DOF" or "DOF_2" give DOF_2); text without a known count gives DOF_3
 	public static DOFs ParseDOFString(string text)
 	{
 		DOFs dofs;

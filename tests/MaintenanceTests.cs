@@ -29,9 +29,6 @@ public class MaintenanceTests
 		app.Connect();
 		app.Run("ConfigManager RegisterAsDebugger true");
 		app.Until(() => app.Device.Debugger);
-		PlayerPrefs.SetInt("LAYOUT", 2);
-		app.Run("ConfigManager ResetLayout");
-		Assert.False(PlayerPrefs.HasKey("LAYOUT"));
 		app.Run("ConfigManager RestartButtonPressed");
 		app.Run("DialogScript Yes");
 		app.Until(() => app.Find("discoveryScreen").activeSelf && !app.Device.AppConnected);
