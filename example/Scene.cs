@@ -37,14 +37,14 @@ public static class Scene
 		var roots = new List<GameObject> { Root("ActionBus", typeof(ActionBus)),
 			Root("ConfigManager", typeof(ConfigManager), typeof(UDPParser), typeof(HeartbeatManager), typeof(UpdateManager), typeof(TempManager), typeof(LicenseManager)),
 			Root("ErrorScreen", typeof(Animator), typeof(ErrorScreen)), Root("DialogScript", typeof(Animator), typeof(DialogScript)),
-			Root("FullscreenLoad", typeof(FullscreenLoad)), Root("StatusBar", typeof(StatusBar)), Root("NotifyIcons", typeof(NotifyIcons)),
+			Root("FullscreenLoad", typeof(FullscreenLoad)), Root("NotifyIcons", typeof(NotifyIcons)),
 			Root("ColorPicker", typeof(ColorPicker)), Root("EventSystem", typeof(EventSystem)) };
 		var screens = Root("ScreenManager", typeof(ScreenManager));
 		var discovery = Child(screens, "discoveryScreen");
 		var main = Child(screens, "mainScreen");
 		main.SetActive(false);
 		Add(discovery, typeof(NetworkDiscoveryScript));
-		Add(Child(discovery, "RenameDevice"), typeof(Animator), typeof(RenameDevice));
+		Add(Child(screens, "RenameDevice"), typeof(Animator), typeof(RenameDevice));
 		Add(Child(discovery, "Setup"), typeof(Setup));
 		Add(Child(main, "MainScreenNavigation"), typeof(MainScreenNavigation));
 		var pages = Child(main.transform.Find("MainScreenNavigation").gameObject, "SeperatePages");
@@ -52,11 +52,11 @@ public static class Scene
 			typeof(LEDScript), typeof(LEDNumWindow), typeof(SmartplugDiscovery), typeof(TelemetryManager), typeof(SensorErrorScreen), typeof(DriftWindow),
 			typeof(RockingWindow), typeof(ArcadeButtons), typeof(EmergencyScreen), typeof(SelfTest), typeof(DemoParser), typeof(LimitsScreen) })
 		{
-			var page = Child(pages, t.Name);
+			var page = Child(t == typeof(TractionControl) ? main : pages, t.Name);
 			page.SetActive(false);
 			Add(page, t == typeof(LEDScript) ? new[] { typeof(Animator), t } : new[] { t });
 		}
-		foreach (var t in new[] { typeof(DALVOLIO), typeof(PositionsCircles), typeof(TestMode), typeof(Limits), typeof(TCPClient), typeof(PosSender), typeof(FireBase) })
+		foreach (var t in new[] { typeof(StatusBar), typeof(DALVOLIO), typeof(PositionsCircles), typeof(TestMode), typeof(Limits), typeof(TCPClient), typeof(PosSender), typeof(FireBase) })
 			Add(Child(main, t.Name), t);
 		main.transform.Find("PosSender").gameObject.SetActive(false);
 
@@ -122,7 +122,7 @@ public static class Scene
 		Find(config, "reducedPowerText").transform.SetParent(Child(config.gameObject, "reducedPowerPanel").transform);
 		// Panels that the scene holds hidden, and what belongs inside them.
 		foreach (var (owner, panel, parts) in new (Component, string, string[])[] { (Get<ErrorScreen>(), "errorPanel", new[] { "bg", "title", "message" }),
-			(Get<FullscreenLoad>(), "panel", new[] { "text", "cancelButton" }) })
+			(Get<FullscreenLoad>(), "panel", new[] { "text", "cancelButton" }), (Get<TestMode>(), "wrapper", new[] { "buzzerDisabled" }) })
 			foreach (var part in parts)
 				Find(owner, part).transform.SetParent(Find(owner, panel).transform);
 		foreach (var (owner, panel) in new (Component, string)[] { (Get<ErrorScreen>(), "errorPanel"), (Get<FullscreenLoad>(), "panel"), (config, "saving"), (config, "licenseWindow"),
@@ -182,6 +182,7 @@ public static class Scene
 		Range(Get<ParkWindow>(), "roll", -35, 35, 0);
 		Options(Get<ParkWindow>(), "time", "0.5s", "1s", "1.5s", "2s", "2.5s", "3s", "4s", "5s");
 		Range(Get<LEDNumWindow>(), "numSlider", 1, 200, 1);
+		Link(Find(Get<LEDNumWindow>(), "numSlider").GetComponent<ExtendedSlider>(), "autoSetText", true);
 		Find(Get<LEDScript>(), "ledNum").GetComponent<InputField>().text = "60";
 		Range(Get<LEDScript>(), "repetition", 0, 255, 1);
 		Range(Get<LEDScript>(), "speed", 0, 255, 1);
@@ -207,6 +208,14 @@ public static class Scene
 	static void Events()
 	{
 		var config = Get<ConfigManager>();
+		((UnityEvent)config.GetType().GetField("onConnect", Flags).GetValue(config)).AddListener(config.GetSimulatorParameters);
+		Click(config, "startStopButton", () => config.StartStopSim(false));
+		Click(config, "parkButton", () => config.StartStopSim(true));
+		Click(config, "calibrateButton", () => config.Calibrate(true));
+		Click(Get<NetworkDiscoveryScript>(), "scanButton", Get<NetworkDiscoveryScript>().StartDiscovery);
+		Click(Get<SmartplugDiscovery>(), "refreshBtn", Get<SmartplugDiscovery>().StartDiscovery);
+		var row = prefabs.transform.Find("buttonPrefab").GetComponent<LEDColorButton>();
+		Click(row, "del", row.Delete);
 		foreach (var (field, type) in new[] { ("maxPowerSlider", SliderType.POWER), ("rollLimitSlider", SliderType.ROLL), ("pitchBackSlider", SliderType.PITCH_B),
 			("pitchForwardSlider", SliderType.PITCH_F), ("yawLimitSlider", SliderType.LIMIT), ("yawReturnSlider", SliderType.RETURN) })
 		{
@@ -303,6 +312,12 @@ public static class Scene
 		s.minValue = min;
 		s.maxValue = max;
 		s.value = value;
+	}
+
+	static void Click(Component owner, string button, UnityAction call)
+	{
+		Add(Find(owner, button), typeof(Button));
+		Find(owner, button).GetComponent<Button>().onClick.AddListener(call);
 	}
 
 	static void Recommend(Component c, string field, float value) => Link(Find(c, field).GetComponent<SliderValueRecommended>(), "recommended", value);

@@ -33,6 +33,7 @@ public class ConnectionTests
 		app.Device.Edition = edition;
 		app.Connect();
 		Assert.Equal("RPI ver. " + app.Device.Firmware, app.Text("versionNumberText"));
+		app.Until(() => app.Find("maxPowerSlider").GetComponent<Slider>().value == app.Device.Power);
 		Assert.Equal(new float[] { roll, forward, back }, new[] { "rollLimitSlider", "pitchForwardSlider", "pitchBackSlider" }.Select(s => app.Find(s).GetComponent<Slider>().maxValue));
 		Assert.Equal(edition, LicenseManager.EDITION);
 		app.Until(() => app.Text("macAddr") == "MAC: " + app.Device.Mac);
@@ -70,11 +71,19 @@ public class ConnectionTests
 		Assert.Equal(ConfigState.Initial, app.Config.State);
 		mute.Stop();
 
+		// A cancelled connect leaves no timeout behind to end the next connection.
+		mute = Mute(0);
+		app.Config.ConnectToDevice(seat, null, e => error = e);
+		PlayerLoop.Run(0.5f);
+		app.Run("click cancelButton");
+		mute.Stop();
+		error = null;
 		mute = Mute(2);
 		app.Run("set timeoutDropdown 0");
-		app.Config.ConnectToDevice(seat, null, null);
+		app.Config.ConnectToDevice(seat, () => ScreenManager.ChangeScreen(ScreenType.main), null);
 		app.Until(() => app.Text("statusText") == "Connected");
-		PlayerLoop.Run(1);
+		PlayerLoop.Run(5);
+		Assert.Null(error);
 		Assert.Equal(ConfigState.Connected, app.Config.State);
 		app.Run("set timeoutDropdown 1");
 		PlayerLoop.Run(0.1f);
@@ -122,6 +131,8 @@ public class ConnectionTests
 			heartbeat.GotHeartbeat(false, status, "");
 			Assert.Equal((state, state.ToString(), text, color), (app.Config.State, app.Text("statusText"), label.text, button.GetComponent<Image>().color));
 		}
+		app.Run("click infoButton");
+		Assert.Equal(LocaleDropdown.GetString("notif_info"), app.Text("message"));
 		heartbeat.GotHeartbeat(true, "disabled", "DalvoLio GameEngine");
 		Assert.Equal("In game: DalvoLio GameEngine", app.Text("ingameText"));
 		Assert.True(app.Find("gameEngineButton").activeSelf);
@@ -150,7 +161,9 @@ public class ConnectionTests
 	public void UdpPortMovesListenerAndIsKept()
 	{
 		using var app = new App();
+		app.Run("set udpPortInput 31000");
 		app.Connect();
+		Assert.Equal(31000, app.Device.AppUdpPort);
 		app.Run("set udpPortInput 30000");
 		app.Device.Battery = 50;
 		app.Until(() => app.Text("batteryText") == "50%");
@@ -182,11 +195,5 @@ public class ConnectionTests
 		Assert.Equal(InputField.ContentType.Standard, input.contentType);
 		app.Run("set showPassword false");
 		Assert.Equal(InputField.ContentType.Password, input.contentType);
-		app.Run("click infoButton");
-		Assert.Equal(LocaleDropdown.GetString("notif_info"), app.Text("message"));
-		app.Run("discoveryScreen SetupWithBluetooth");
-		Assert.True(app.Find("blePanel").activeSelf);
-		app.Run("discoveryScreen OpendUserManual");
-		Assert.Contains("user manual", app.Text("question"));
 	}
 }

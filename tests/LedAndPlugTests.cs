@@ -9,7 +9,6 @@ public class LedAndPlugTests
 	{
 		app.Connect();
 		app.Run("LEDScript SetActive true");
-		app.Config.GetSimulatorParameters();
 		app.Until(() => app.Find("effects0").GetComponent<Toggle>().isOn);
 	}
 
@@ -41,7 +40,7 @@ public class LedAndPlugTests
 		app.Run("drag content/1 content/0");
 		app.Until(() => Stored(app, 1, 0, 0, 255) && Stored(app, 2, 0, 255, 0));
 		app.Run("wait 0.2");
-		app.Run("content/1 Delete");
+		app.Run("click content/1/del");
 		app.Run("set effects2 true");
 		app.Until(() => app.Device.Led[0] == 2 && app.Device.Led[31] == 0xA0 && Stored(app, 1, 0, 0, 255));
 

@@ -10,10 +10,9 @@ public class LimitsTests
 	static bool On(App app, string path) => app.Find(path).GetComponent<Toggle>().isOn;
 	static object Field(object o, string name) => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 
-	// The power reply comes last.
+	// The connect asks for the parameters; the power reply comes last.
 	static void Params(App app, float power)
 	{
-		app.Run("ConfigManager GetSimulatorParameters");
 		app.Until(() => Value(app, "maxPowerSlider") == power);
 	}
 

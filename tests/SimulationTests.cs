@@ -20,7 +20,7 @@ public class SimulationTests
 	static void Start(App app)
 	{
 		app.Until(() => app.Text("startStopButton/Text") == "START");
-		app.Config.StartStopSim(false);
+		app.Run("click startStopButton");
 		app.Until(() => app.Config.State == ConfigState.Started && app.Text("startStopButton/Text") == "STOP");
 	}
 
@@ -33,7 +33,7 @@ public class SimulationTests
 		using var app = Connected();
 		Start(app);
 		Assert.Equal(DeviceStandIn.SIMULATION, app.Device.Status);
-		app.Config.StartStopSim(true);
+		app.Run("click parkButton");
 		Settled(app, DeviceStandIn.PARKING, ConfigState.Parked);
 		Settled(app, DeviceStandIn.DISABLED, ConfigState.Connected);
 		Start(app);
@@ -112,7 +112,7 @@ public class SimulationTests
 		app.Config.StartStopSim(false);
 		Assert.Equal("The simulator needs a calibration before it can start.", app.Text("errorPanel/message"));
 		Assert.Equal(ConfigState.Connected, app.Config.State);
-		app.Config.Calibrate(true);
+		app.Run("click calibrateButton");
 		Settled(app, DeviceStandIn.CALIBRATION, ConfigState.Calibrating);
 		Settled(app, DeviceStandIn.DISABLED, ConfigState.Connected);
 		Assert.False(app.Device.CalibrationNeeded);

@@ -84,7 +84,7 @@ namespace UnityEngine
 			{
 				case null: return null;
 				case Object o: return map.TryGetValue(o, out var m) ? m : o;
-				case UnityEventBase e: return e.Copy();
+				case UnityEventBase e: return e.Copy(map);
 				case string: return v;
 				case Array a:
 					var r = (Array)a.Clone();

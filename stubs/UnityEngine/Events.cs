@@ -12,11 +12,12 @@ namespace UnityEngine.Events
 		internal List<Delegate> calls = new List<Delegate>();
 		public void RemoveAllListeners() => calls.Clear();
 
-		// A copied object gets its own event holding the same listeners.
-		internal UnityEventBase Copy()
+		// A copied object gets its own event holding the same listeners; a listener on a copied
+		// object calls its copy, as a prefab's wired listeners do.
+		internal UnityEventBase Copy(Dictionary<object, object> map)
 		{
 			var c = (UnityEventBase)MemberwiseClone();
-			c.calls = new List<Delegate>(calls);
+			c.calls = calls.ConvertAll(d => d.Target is Object o && map.TryGetValue(o, out var t) ? Delegate.CreateDelegate(d.GetType(), t, d.Method) : d);
 			return c;
 		}
 	}
