@@ -13,7 +13,6 @@ namespace UnityEngine
 {
 	public class SerializeField : Attribute { }
 	public class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
-	public class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
 	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 	public class RequireComponent : Attribute { public Type m_Type0; public RequireComponent(Type type) { m_Type0 = type; } }
 
@@ -193,8 +192,6 @@ namespace UnityEngine
 				foreach (var g in t.gameObject.Tree(inactive)) yield return g;
 		}
 
-		public bool CompareTag(string tag) => this.tag == tag;
-
 		public static GameObject Find(string name)
 		{
 			var p = name.Split('/');
@@ -244,15 +241,11 @@ namespace UnityEngine
 		public GameObject gameObject { get; internal set; }
 		public Transform transform => gameObject.transform;
 		public override string name { get => gameObject.name; set => gameObject.name = value; }
-		public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-		public bool CompareTag(string tag) => gameObject.CompareTag(tag);
 		public T GetComponent<T>() => gameObject.GetComponent<T>();
-		public Component GetComponent(Type t) => gameObject.GetComponent(t);
 		public T[] GetComponents<T>() => gameObject.GetComponents<T>();
 		public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
 		public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
 		public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-		public void SendMessage(string methodName, object value = null) => gameObject.SendMessage(methodName, value);
 		internal virtual void Kill() => dead = true;
 	}
 
@@ -271,7 +264,6 @@ namespace UnityEngine
 		public Vector3 eulerAngles { get => localEulerAngles; set => localEulerAngles = value; }
 
 		public Transform parent { get => up; set => SetParent(value); }
-		public Transform root => up is null ? this : up.root;
 
 		public void SetParent(Transform p, bool worldPositionStays = true)
 		{
@@ -292,9 +284,6 @@ namespace UnityEngine
 			up.children.Remove(this);
 			up.children.Insert(Math.Clamp(index, 0, up.children.Count), this);
 		}
-
-		public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-		public void SetAsFirstSibling() => SetSiblingIndex(0);
 
 		public Transform Find(string n)
 		{
@@ -378,7 +367,6 @@ namespace UnityEngine
 		}
 
 		public void StopCoroutine(Coroutine routine) => Stop(c => c == routine);
-		public void StopCoroutine(IEnumerator routine) => Stop(c => c.routine == routine);
 		public void StopAllCoroutines() => Stop(c => c.owner == this);
 
 		void Stop(Func<Coroutine, bool> which)
@@ -431,7 +419,6 @@ namespace UnityEngine
 			last = now;
 			Time.frameCount++;
 			Time.time += dt;
-			Time.unscaledDeltaTime = dt;
 			foreach (var b in Live())
 				if (!b.started) { b.started = true; b.Call("Start"); }
 			Time.deltaTime = Time.fixedDeltaTime;

@@ -5,15 +5,11 @@ using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
 {
-	public class UnityWebRequest : IDisposable
+	public class UnityWebRequest
 	{
-		public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
-
 		static readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
 		public string url { get; set; }
 		public DownloadHandler downloadHandler { get; } = new DownloadHandler();
-		public Result result { get; private set; }
-		public string error { get; private set; }
 
 		public static UnityWebRequest Get(string uri) => new UnityWebRequest { url = uri };
 
@@ -26,20 +22,14 @@ namespace UnityEngine.Networking
 				{
 					var r = await http.GetAsync(url);
 					downloadHandler.text = await r.Content.ReadAsStringAsync();
-					result = r.IsSuccessStatusCode ? Result.Success : Result.ProtocolError;
-					if (!r.IsSuccessStatusCode) error = "HTTP/1.1 " + (int)r.StatusCode + " " + r.ReasonPhrase;
 				}
-				catch (Exception e)
+				catch (Exception)
 				{
-					result = Result.ConnectionError;
-					error = e.Message;
 				}
 				op.isDone = true;
 			});
 			return op;
 		}
-
-		public void Dispose() { }
 	}
 
 	public class DownloadHandler
