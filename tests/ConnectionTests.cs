@@ -121,6 +121,9 @@ public class ConnectionTests
 	{
 		using var app = new App();
 		app.Connect();
+		app.Run("wait 0.1");
+		app.Run("click infoButton");
+		Assert.Equal(LocaleDropdown.GetString("notif_info"), app.Text("errorPanel/message"));
 		var heartbeat = app.Config.GetComponent<HeartbeatManager>();
 		var button = app.Find("startStopButton");
 		var label = button.GetComponentInChildren<Text>();
@@ -131,8 +134,6 @@ public class ConnectionTests
 			heartbeat.GotHeartbeat(false, status, "");
 			Assert.Equal((state, state.ToString(), text, color), (app.Config.State, app.Text("statusText"), label.text, button.GetComponent<Image>().color));
 		}
-		app.Run("click infoButton");
-		Assert.Equal(LocaleDropdown.GetString("notif_info"), app.Text("message"));
 		heartbeat.GotHeartbeat(true, "disabled", "DalvoLio GameEngine");
 		Assert.Equal("In game: DalvoLio GameEngine", app.Text("ingameText"));
 		Assert.True(app.Find("gameEngineButton").activeSelf);

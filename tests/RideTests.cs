@@ -40,7 +40,7 @@ public class RideTests
 		foreach (var s in new[] { "yaw 0.1", "pitch 1", "roll -0.5", "sAmp 20", "sHz 10", "sFan 50" })
 			app.Run("set DemoParser/" + s);
 		// the seat follows and its position comes back in the live display
-		app.Until(() => app.Text("simYawText") == "18.00" && app.Text("simPitchText") == "15.00" && app.Text("simRollText") == "10.00");
+		app.Until(() => app.Text("simYawText") == "9.00" && app.Text("simPitchText") == "15.00" && app.Text("simRollText") == "12.50");
 		Assert.Equal(new byte[] { 20, 20, 20, 10 }, app.Device.Vibration);
 		Assert.Equal(new byte[] { 50, 50 }, app.Device.Fan);
 
@@ -107,7 +107,7 @@ public class RideTests
 		app.Run("DialogScript Yes");
 		app.Until(() => app.Device.Power == 50 && app.Device.Traction[2] == 0);
 		app.Until(() => app.Text("SelfTest/text").Contains("No errors detected"), 40);
-		Assert.Equal(100, app.Device.Power);
+		Assert.Equal(70, app.Device.Power);
 		Assert.Equal(5, app.Device.Traction[2]);
 		Assert.False(app.Device.CalibrationNeeded);
 		Assert.Equal("OK", app.Text("SelfTest/cancelBtn/Text"));

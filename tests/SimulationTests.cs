@@ -128,7 +128,7 @@ public class SimulationTests
 		var test = Scene.Get<TestMode>();
 		test.Show(false);
 		Assert.True(app.Find("TestMode/wrapper").activeSelf);
-		Assert.True(app.Find("TestMode/buzzerDisabled").activeSelf);
+		Assert.True(app.Find("TestMode/wrapper/buzzerDisabled").activeSelf);
 		Assert.Equal("Setting up test environment", app.Text("FullscreenLoad/panel/text"));
 		Settled(app, DeviceStandIn.DISABLED, ConfigState.Connected);
 		Start(app);
