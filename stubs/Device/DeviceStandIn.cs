@@ -20,7 +20,7 @@ public class ControlModeStandIn
 public class DeviceStandIn
 {
 	public const string DISABLED = "disabled", SIMULATION = "simulation mode", PARKING = "parking", CALIBRATION = "calibration", ROCKING = "Rockingchair", EMERGENCY_MODE = "emergency mode", EMERGENCY_SWITCH = "emergency switch";
-	const int TELEMETRY_PAGE = 10;
+	const int TELEMETRY_PAGE = 10, RESTART_SECONDS = 4;
 
 	public DeviceType Type { get; }
 	public string Name { get; private set; }
@@ -102,6 +102,8 @@ public class DeviceStandIn
 	private DateTime gameSeen;
 	private IPAddress lastMotionSender;
 	private DateTime stateEnds = DateTime.MaxValue;
+	// Off the network after SHUT_DOWN: for a few seconds on a restart, for good on a shut down
+	private DateTime offUntil = DateTime.MinValue;
 	private readonly Queue<DateTime> motionTimes = new Queue<DateTime>();
 	private bool running, overheated, batteryLow, trackerWasLost;
 	private string lastUdpLog;
@@ -186,6 +188,8 @@ public class DeviceStandIn
 					return;
 				continue;
 			}
+			if (DateTime.Now < offUntil)
+				continue;
 			string text = Encoding.ASCII.GetString(data);
 			if (text.StartsWith(Encoding.ASCII.GetString(Commands.DEVICE_DISCOVERY)))
 			{
@@ -273,7 +277,7 @@ public class DeviceStandIn
 			{
 				Tick(now, dt);
 				int period = Type == DeviceType.YAW2 && Interval[0] > 0 ? Interval[0] * 10 : 50;
-				if (client != null && checkedIn && (now - lastStream).TotalMilliseconds >= period)
+				if (client != null && checkedIn && AppUdpPort is > 0 and <= IPEndPoint.MaxPort && (now - lastStream).TotalMilliseconds >= period)
 				{
 					lastStream = now;
 					Send(new IPEndPoint(((IPEndPoint)client.Client.RemoteEndPoint).Address, AppUdpPort), Stream());
@@ -395,9 +399,9 @@ public class DeviceStandIn
 			}
 			lock (sync)
 			{
-				if (client != null)
+				if (client != null || DateTime.Now < offUntil)
 				{
-					Console.WriteLine("<- TCP connection from " + next.Client.RemoteEndPoint + " refused: RESERVED");
+					Console.WriteLine("<- TCP connection from " + next.Client.RemoteEndPoint + " refused: " + (client != null ? "RESERVED" : "off"));
 					next.Close();
 					continue;
 				}
@@ -417,10 +421,11 @@ public class DeviceStandIn
 		{
 			NetworkStream stream = tcp.GetStream();
 			int n;
-			while ((n = stream.Read(chunk, 0, chunk.Length)) > 0)
+			// Until the connection ends, or SHUT_DOWN closes it
+			while (client == tcp && (n = stream.Read(chunk, 0, chunk.Length)) > 0)
 			{
 				buffer.AddRange(chunk.Take(n));
-				while (buffer.Count > 0)
+				while (buffer.Count > 0 && client == tcp)
 				{
 					// Split as the app does: a fixed length, or the length in byte 1 (then removed)
 					int length = Commands.COMMAND_LENGTH_FOR_ID(buffer[0]);
@@ -544,7 +549,7 @@ public class DeviceStandIn
 			case Commands.CHECK_IN_APP_ID:
 				AppUdpPort = Commands.ByteArrayToInt(d, 1);
 				if (!checkedIn)
-					Log("CHECK_IN_APP udp port " + AppUdpPort);
+					Log("CHECK_IN_APP udp port " + AppUdpPort + (AppUdpPort is > 0 and <= IPEndPoint.MaxPort ? "" : ", not a port: no stream"));
 				checkedIn = true;
 				Reply(CheckIn());
 				break;
@@ -828,7 +833,10 @@ public class DeviceStandIn
 			case Commands.SHUT_DOWN_ID:
 				Log("SHUT_DOWN restart " + (d[1] != 0));
 				SetStatus(DISABLED);
+				offUntil = d[1] != 0 ? DateTime.Now.AddSeconds(RESTART_SECONDS) : DateTime.MaxValue;
+				Console.WriteLine(d[1] != 0 ? "Restarting: off the network for " + RESTART_SECONDS + " s" : "Shut down: off the network");
 				client.Close();
+				client = null;
 				break;
 			case Commands.REPAIR_IMU_ID:
 				Log("REPAIR_IMU");
