@@ -1,5 +1,6 @@
 // Stands in for the device's power switch: starts the device, the smart plug page and the online parameters server.
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -17,7 +18,7 @@ public static class DeviceProgram
 			Console.Error.WriteLine("usage: Device YAW1|YAW2 [name] [--no-http] [--parameters FILE]");
 			return 2;
 		}
-		string name = args.Length > 1 && !args[1].StartsWith("--") ? args[1] : type == DeviceType.YAW2 ? "Yaw2 Sim" : "Yaw Sim";
+		string name = args.Length > 1 && !args[1].StartsWith("--") ? args[1] : type == DeviceType.YAW2 ? "Seat 2" : "Seat";
 		int file = Array.IndexOf(args, "--parameters");
 		string parameters = file > 0 && file + 1 < args.Length ? args[file + 1] : FindParameters();
 
@@ -28,6 +29,9 @@ public static class DeviceProgram
 			Serve(PLUG_ADDRESS, path => path == "/" ? SmartplugPage() : null);
 			Serve(PARAMETERS_ADDRESS, path => Parameters(parameters, path));
 		}
+		// Only piped or redirected input: a terminal is left to the app beside it
+		if (Console.IsInputRedirected)
+			new Thread(() => Events(device)) { IsBackground = true }.Start();
 
 		var quit = new ManualResetEvent(false);
 		Console.CancelKeyPress += (s, e) => { e.Cancel = true; quit.Set(); };
@@ -35,6 +39,33 @@ public static class DeviceProgram
 		quit.WaitOne();
 		device.Stop();
 		return 0;
+	}
+
+	// The seat's own events, one a line from standard input; its end leaves the device running
+	static void Events(DeviceStandIn device)
+	{
+		string line;
+		while ((line = Console.ReadLine()) != null)
+		{
+			string[] w = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+			string value = w.Length > 1 ? w[1].Trim() : "";
+			bool onOff = value == "on" || value == "off", on = value == "on";
+			switch (w.FirstOrDefault())
+			{
+				case "emergency" when onOff: device.EmergencySwitch = on; break;
+				case "tracker" when onOff: device.TrackerLost = !on; break;
+				case "overheat" when onOff: Array.Fill(device.MotorTemps, on ? 90 : 30); break;
+				case "lowbattery" when onOff: device.Battery = on ? 10 : 100; break;
+				case "battery" when float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float level): device.Battery = level; break;
+				case "occupied" when onOff: device.Occupied = on; break;
+				case "edition" when Enum.TryParse(value, true, out DeviceEdition edition) && Enum.IsDefined(edition): device.Edition = edition; break;
+				case "version" when int.TryParse(value, out int version): device.Firmware = version; break;
+				default:
+					Console.WriteLine("unknown: " + line + " (emergency|tracker|overheat|lowbattery|occupied on|off, battery N, edition DEFAULT|PLATFORM, version N)");
+					continue;
+			}
+			Console.WriteLine("event: " + line.Trim());
+		}
 	}
 
 	static void Serve(string address, Func<string, string> page)
