@@ -163,7 +163,12 @@ public class DeviceStandIn
 		running = false;
 		listener?.Stop();
 		udp?.Close();
-		client?.Close();
+		// Under the lock, so the tick loop never streams to a closed client
+		lock (sync)
+		{
+			client?.Close();
+			client = null;
+		}
 	}
 
 	static void Run(ThreadStart loop)
@@ -469,7 +474,8 @@ public class DeviceStandIn
 		tcp.Close();
 	}
 
-	// Replies: plain writes, and the four text replies without length byte, alone in their write
+	// Replies: plain writes, and the four text replies without length byte, alone in their write with
+	// a pause on each side, so the app reads them alone even when it reads late
 	void Reply(params byte[][] replies)
 	{
 		TcpClient tcp = client;
@@ -483,10 +489,10 @@ public class DeviceStandIn
 				{
 					bool whole = Commands.COMMAND_LENGTH_FOR_ID(reply[0]) == 0;
 					if (whole)
-						Thread.Sleep(30);
+						Thread.Sleep(100);
 					tcp.GetStream().Write(reply);
 					if (whole)
-						Thread.Sleep(30);
+						Thread.Sleep(100);
 				}
 			}
 			catch (Exception) { }
