@@ -47,7 +47,8 @@ public sealed class App : IDisposable
 	public void Connect()
 	{
 		Discover().Connect();
-		Until(() => Config.State == ConfigState.Connected && Find("mainScreen").activeSelf);
+		// Connected, and the parameters of this app's device, which the connect asks for, are in
+		Until(() => Config.State == ConfigState.Connected && Find("mainScreen").activeSelf && (Device == null || Find("maxPowerSlider").GetComponent<Slider>().value == Device.Power));
 	}
 
 	public void Dispose()

@@ -33,7 +33,7 @@ public class ConnectionTests
 		app.Device.Edition = edition;
 		app.Connect();
 		Assert.Equal("RPI ver. " + app.Device.Firmware, app.Text("versionNumberText"));
-		app.Until(() => app.Find("maxPowerSlider").GetComponent<Slider>().value == app.Device.Power);
+		Assert.Equal(app.Device.YawLimit, app.Find("yawLimitSlider").GetComponent<Slider>().value);
 		Assert.Equal(new float[] { roll, forward, back }, new[] { "rollLimitSlider", "pitchForwardSlider", "pitchBackSlider" }.Select(s => app.Find(s).GetComponent<Slider>().maxValue));
 		Assert.Equal(edition, LicenseManager.EDITION);
 		app.Until(() => app.Text("macAddr") == "MAC: " + app.Device.Mac);

@@ -104,8 +104,7 @@ public class LedAndPlugTests
 			using var app = new App(DeviceType.YAW2);
 			app.Connect();
 			app.Run("SmartplugDiscovery SetActive true");
-			app.Until(() => app.Find("refreshBtn").activeSelf, 20);
-			Assert.Equal("None", app.Text("pairedIP"));
+			app.Until(() => app.Find("refreshBtn").activeSelf && app.Text("pairedIP") == "None", 20);
 			Assert.Equal(2, app.Find("plugs").transform.childCount);
 			app.Run("click plugs/1");
 			Assert.Equal(DeviceProgram.PLUG_ADDRESS, app.Find("ipField").GetComponent<InputField>().text);
