@@ -148,7 +148,7 @@ public static class Scene
 		Link(Get<ControlSettingsManager>(), "activeColor", Color.green);
 		Link(Get<UDPParser>(), "pwmSliderBase", Color.green);
 		Link(Get<UDPParser>(), "pwmSliderHigh", Color.red);
-		foreach (var s in Get<Limits>().GetType().GetField("sliders", Flags).GetValue(Get<Limits>()) as SliderValueRecommended[])
+		foreach (var s in Value(Get<Limits>(), "sliders") as SliderValueRecommended[])
 		{
 			Link(s, "below", Color.green);
 			Link(s, "above", Color.red);
@@ -195,7 +195,7 @@ public static class Scene
 		Options(Get<DemoParser>(), "interpolateDropdown", "1s", "2s", "3s", "5s");
 		Options(Get<HeartbeatManager>(), "timeoutDropdown", "Off", "10s", "20s", "30s", "60s");
 		Options(Get<SmartplugDiscovery>(), "state", Enum.GetNames(typeof(SmartplugType)));
-		foreach (var s in Get<UDPParser>().GetType().GetField("pwmSliders", Flags).GetValue(Get<UDPParser>()) as ExtendedSlider[])
+		foreach (var s in Value(Get<UDPParser>(), "pwmSliders") as ExtendedSlider[])
 		{
 			s.GetComponent<Slider>().maxValue = 255;
 			Link(s, "lerpColor", true);
@@ -208,7 +208,7 @@ public static class Scene
 	static void Events()
 	{
 		var config = Get<ConfigManager>();
-		((UnityEvent)config.GetType().GetField("onConnect", Flags).GetValue(config)).AddListener(config.GetSimulatorParameters);
+		((UnityEvent)Value(config, "onConnect")).AddListener(config.GetSimulatorParameters);
 		Click(config, "startStopButton", () => config.StartStopSim(false));
 		Click(config, "parkButton", () => config.StartStopSim(true));
 		Click(config, "calibrateButton", () => config.Calibrate(true));
@@ -254,11 +254,8 @@ public static class Scene
 			Find(led, n).GetComponent<Slider>().onValueChanged.AddListener(v => led.Send());
 		Find(led, "errorIndication").GetComponent<TMP_Dropdown>().onValueChanged.AddListener(v => led.Send());
 		// The picker's ok button closes it and sends the LED settings: the pick callbacks only change the page.
-		var ok = Child(Get<ColorPicker>().gameObject, "ok");
-		Add(ok, typeof(Button));
-		var okClick = ok.GetComponent<Button>().onClick;
-		okClick.AddListener(Get<ColorPicker>().Ok);
-		okClick.AddListener(led.Send);
+		Click(Get<ColorPicker>(), "ok", Get<ColorPicker>().Ok);
+		Click(Get<ColorPicker>(), "ok", led.Send);
 		var demo = Get<DemoParser>();
 		Find(demo, "interpolateDropdown").GetComponent<TMP_Dropdown>().onValueChanged.AddListener(v => demo.InterpolateTimeChanged());
 		foreach (var n in new[] { "yaw", "pitch", "roll" })
@@ -306,6 +303,8 @@ public static class Scene
 
 	static void Link(object target, string field, object value) => target.GetType().GetField(field, Flags).SetValue(target, value);
 
+	static object Value(object target, string field) => target.GetType().GetField(field, Flags).GetValue(target);
+
 	static void Range(Component c, string field, float min, float max, float value)
 	{
 		var s = Find(c, field).GetComponent<Slider>();
@@ -316,8 +315,9 @@ public static class Scene
 
 	static void Click(Component owner, string button, UnityAction call)
 	{
-		Add(Find(owner, button), typeof(Button));
-		Find(owner, button).GetComponent<Button>().onClick.AddListener(call);
+		var go = Child(owner.gameObject, button);
+		Add(go, typeof(Button));
+		go.GetComponent<Button>().onClick.AddListener(call);
 	}
 
 	static void Recommend(Component c, string field, float value) => Link(Find(c, field).GetComponent<SliderValueRecommended>(), "recommended", value);

@@ -41,6 +41,7 @@ public class DeviceStandIn
 	public bool AppConnected => client != null;
 	public bool InGame => gamePeer != null && (DateTime.Now - gameSeen).TotalSeconds < 2;
 	public int AppUdpPort { get; private set; }
+	bool StreamPortValid => AppUdpPort is > 0 and <= IPEndPoint.MaxPort;
 	public float[] Position { get; } = new float[3];
 	public float[] Target { get; } = new float[3];
 	public float[] MotorSpeeds { get; } = new float[3];
@@ -282,7 +283,7 @@ public class DeviceStandIn
 			{
 				Tick(now, dt);
 				int period = Type == DeviceType.YAW2 && Interval[0] > 0 ? Interval[0] * 10 : 50;
-				if (client != null && checkedIn && AppUdpPort is > 0 and <= IPEndPoint.MaxPort && (now - lastStream).TotalMilliseconds >= period)
+				if (client != null && checkedIn && StreamPortValid && (now - lastStream).TotalMilliseconds >= period)
 				{
 					lastStream = now;
 					Send(new IPEndPoint(((IPEndPoint)client.Client.RemoteEndPoint).Address, AppUdpPort), Stream());
@@ -555,7 +556,7 @@ public class DeviceStandIn
 			case Commands.CHECK_IN_APP_ID:
 				AppUdpPort = Commands.ByteArrayToInt(d, 1);
 				if (!checkedIn)
-					Log("CHECK_IN_APP udp port " + AppUdpPort + (AppUdpPort is > 0 and <= IPEndPoint.MaxPort ? "" : ", not a port: no stream"));
+					Log("CHECK_IN_APP udp port " + AppUdpPort + (StreamPortValid ? "" : ", not a port: no stream"));
 				checkedIn = true;
 				Reply(CheckIn());
 				break;
