@@ -471,10 +471,10 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 			case 0xEA:
 			case 0xE7:
 			case 0xF0:
-				// These ids are handed the whole buffer, not a slice, and parsing stops there, so
-				// anything after them in the same read is dropped. They must therefore arrive
+				// These ids are handed the rest of the buffer, not a slice, and parsing stops there,
+				// so anything after them in the same read is dropped. They must therefore arrive
 				// alone or last.
-				this.HandleReceivedTCPCommand (data);
+				this.HandleReceivedTCPCommand (remainingBytes.ToArray());
 				return;
 			default:
 				break;
@@ -505,7 +505,7 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 				remainingBytes.RemoveRange (0, lengthOfCommandToUse);
 			} else if (commandLength == -2) {
 				// We don't accommodate for this command
-				Debug.LogError ("UNRECOGNIZED TCP: " + data [0]);
+				Debug.LogError ("UNRECOGNIZED TCP: " + firstByte);
 				// With an unknown id there is no way to find where the next command starts, so the
 				// whole remaining buffer is discarded.
 				remainingBytes.RemoveRange (0, remainingBytes.Count);

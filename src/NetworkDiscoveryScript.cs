@@ -54,11 +54,12 @@ public class NetworkDiscoveryScript : MonoBehaviour
     public void StartDiscovery()
     {
         
-        // Any exception here re-shows the scan button, but the lines after the catch then hide it
-        // again.
+        // Any exception here re-shows the scan button and leaves it shown, so discovery can be
+        // retried.
         try
         {
             EmptyList();
+            udpClient?.Close();
             udpClient = new UdpClient(0);
             Debug.Log("STARTED DISCOVERY");
             disc = StartCoroutine(SearchForDevices());
@@ -68,6 +69,7 @@ public class NetworkDiscoveryScript : MonoBehaviour
         {
             Debug.LogError("Network error while sending broadcast " + ee);
             scanButton.SetActive(true);
+            return;
         }
 
         scanButton.SetActive(false);

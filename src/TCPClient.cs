@@ -135,8 +135,8 @@ public class TCPClient : MonoBehaviour
 			try
 			{
 				// Takes a snapshot of the requests and resets them in a single lock so none are
-				// lost between ticks. The previous read is published here, one tick late, and an
-				// empty read overwrites any data not yet fetched.
+				// lost between ticks. The previous read is published here, one tick late, and then
+				// cleared; an empty read overwrites any data not yet fetched.
 				lock (syncObj)
 				{
 					exit = _exit;
@@ -150,12 +150,13 @@ public class TCPClient : MonoBehaviour
 					_disconnect = false;
 					_dataToSend = new byte[0];
 					_dataReceived = dataReceived;
+					dataReceived = new byte[0];
 					_connected = _tcpClient.Connected;
 				}
 
-				// A TcpClient cannot be reused after Close, so a fresh one is made before any
-				// reconnect.
-				if (disconnect || (reconnect && _tcpClient.Connected))
+				// A TcpClient cannot connect again once used or closed, so a fresh one is made
+				// before any reconnect.
+				if (disconnect || reconnect)
 				{
 					Log("Closing connection");
 					_tcpClient.Close();

@@ -70,8 +70,22 @@ public class MaintenanceTests
 		byte[] answer = null;
 		app.Until(() => (answer = client.GetMessageFromServer()).Length > 0);
 		Assert.Equal(new byte[] { 9, 8 }, answer);
+		// a chunk read just before a disconnect is handed over once
+		peer.GetStream().Write(new byte[] { 7 });
+		System.Threading.Thread.Sleep(150);
 		client.Disconnect();
 		app.Until(() => !client.IsConnected());
+		client.GetMessageFromServer();
+		System.Threading.Thread.Sleep(250);
+		Assert.Empty(client.GetMessageFromServer());
+
+		// the server closes the connection: the client notices on sending, then reconnects
+		client.Connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+		app.Until(client.IsConnected);
+		listener.AcceptTcpClient().Close();
+		app.Until(() => { client.SendMessageToServer(new byte[] { 1 }); return !client.IsConnected(); });
+		client.Connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+		app.Until(client.IsConnected);
 		listener.Stop();
 	}
 

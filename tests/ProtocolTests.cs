@@ -13,6 +13,10 @@ public class ProtocolTests
 		Assert.Equal("120", app.Text("yawLimitText"));
 		Assert.Equal("low", app.Text("errorPanel/message"));
 		Assert.Equal("55", app.Text("maxPowerText"));
+		// a whole-read reply after another command gets the rest of the read
+		app.Config.DidRecieveTCPMessage(Commands.SET_MAX_POWER(60).Concat(Commands.Build(Commands.SYSTEM_INFO_ID, "MAC address: 02:00")).ToArray());
+		Assert.Equal("60", app.Text("maxPowerText"));
+		Assert.Equal("MAC: 02:00", app.Text("macAddr"));
 	}
 
 	[Fact]

@@ -92,7 +92,7 @@ namespace DalvoLio
 
 		public void DidRecieveUDPMessage(string message, IPEndPoint remoteEndPoint) {
 			// Only messages from the configured device's address are accepted, compared as text.
-			if (config.Device.IPAddress.ToString() == remoteEndPoint.Address.ToString()) {
+			if (config.Device?.IPAddress.ToString() == remoteEndPoint.Address.ToString()) {
 				// Any parse failure is logged and the rest of the message dropped. Fields set
 				// before the failure keep their new values.
 				try {
@@ -152,16 +152,15 @@ namespace DalvoLio
 				speedString = sArray[13];
 				string[] sArray3 = speedString.Split(',');
 				for (int i = 0; i < 3; ++i) {
-					// These parse in the current culture, and a failed parse writes 0, which
-					// SelfTest reports as ZERO_SPEED. Fewer than three values throw, leaving pwms
-					// and the later fields unchanged.
-					float.TryParse(sArray3[i], out motorSpeeds[i]);
+					// A failed parse writes 0, which SelfTest reports as ZERO_SPEED. Fewer than
+					// three values throw, leaving pwms and the later fields unchanged.
+					float.TryParse(sArray3[i], NumberStyles.Any, CultureInfo.InvariantCulture, out motorSpeeds[i]);
 				}
 				pwmString = sArray[15];
 				string[] sArray2 = pwmString.Split(',');
 
 				for (int i = 0; i < 3; ++i) {
-					float.TryParse(sArray2[i], out pwms[i]);
+					float.TryParse(sArray2[i], NumberStyles.Any, CultureInfo.InvariantCulture, out pwms[i]);
 				}
 
 				debugText = sArray[17];
@@ -212,16 +211,16 @@ namespace DalvoLio
 				// characters, and the speed is the part before '_', so "12_a  -3_b  40_c" gives
 				// 12, -3, 40.
 				string[] sArray3 = Regex.Split(speedString.Split('\n')[0], @"\s{2,}");
-				float.TryParse(sArray3[0].Split('_')[0], out motorSpeeds[0]);
-				float.TryParse(sArray3[1].Split('_')[0], out motorSpeeds[1]);
-				float.TryParse(sArray3[2].Split('_')[0], out motorSpeeds[2]);
+				float.TryParse(sArray3[0].Split('_')[0], NumberStyles.Any, CultureInfo.InvariantCulture, out motorSpeeds[0]);
+				float.TryParse(sArray3[1].Split('_')[0], NumberStyles.Any, CultureInfo.InvariantCulture, out motorSpeeds[1]);
+				float.TryParse(sArray3[2].Split('_')[0], NumberStyles.Any, CultureInfo.InvariantCulture, out motorSpeeds[2]);
 
 				pwmString = sArray[15];
 				// An empty separator array splits on whitespace. A fourth token overruns pwms and
 				// throws.
 				string[] sArray2 = pwmString.Split(new char[0], StringSplitOptions.RemoveEmptyEntries);
 				for (int i = 0; i < sArray2.Length; ++i) {
-					float.TryParse(sArray2[i], out pwms[i]);
+					float.TryParse(sArray2[i], NumberStyles.Any, CultureInfo.InvariantCulture, out pwms[i]);
 				}
 
 				// Index 19 is read only for YAW1.
