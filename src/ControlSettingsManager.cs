@@ -72,14 +72,15 @@ public class ControlSettingsManager : MonoBehaviour, ControllerModesDelegate
 		// The response is expected to be ten comma-separated values in the order yaw P/I/D, pitch
 		// P/I/D, roll P/I/D, offset. A shorter reply throws and is only logged, possibly after
 		// some fields have already been filled.
-		var req = UnityEngine.Networking.UnityWebRequest.Get(ONLINE_PARAMETERS_URL);
+		using var req = UnityEngine.Networking.UnityWebRequest.Get(ONLINE_PARAMETERS_URL);
 
-		// Network and HTTP errors are not checked, so an error body is parsed the same way as
-		// data.
+		// A network or HTTP error is only logged, and the fields keep their values.
 		yield return req.SendWebRequest();
 
 		try
 		{
+			if (req.result != UnityEngine.Networking.UnityWebRequest.Result.Success)
+				throw new Exception(req.error);
 			string v = req.downloadHandler.text;
 			Debug.Log("Online PID: " + v);
 
@@ -241,15 +242,15 @@ public class ControlSettingsManager : MonoBehaviour, ControllerModesDelegate
 				// above.
 				if ((nameUsedCounter == 1 && nameInputField.text.ToLower() == editedMode.name.ToLower()) || nameUsedCounter == 0)
 				{
-					if (float.TryParse(yawP.text, out float _yawP) &&
-									float.TryParse(yawI.text, out float _yawI) &&
-									float.TryParse(yawD.text, out float _yawD) &&
-									float.TryParse(pitchP.text, out float _pitchP) &&
-									float.TryParse(pitchI.text, out float _pitchI) &&
-									float.TryParse(pitchD.text, out float _pitchD) &&
-									float.TryParse(rollP.text, out float _rollP) &&
-									float.TryParse(rollI.text, out float _rollI) &&
-									float.TryParse(rollD.text, out float _rollD) &&
+					if (float.TryParse(yawP.text, out float _yawP) && _yawP >= 0 &&
+									float.TryParse(yawI.text, out float _yawI) && _yawI >= 0 &&
+									float.TryParse(yawD.text, out float _yawD) && _yawD >= 0 &&
+									float.TryParse(pitchP.text, out float _pitchP) && _pitchP >= 0 &&
+									float.TryParse(pitchI.text, out float _pitchI) && _pitchI >= 0 &&
+									float.TryParse(pitchD.text, out float _pitchD) && _pitchD >= 0 &&
+									float.TryParse(rollP.text, out float _rollP) && _rollP >= 0 &&
+									float.TryParse(rollI.text, out float _rollI) && _rollI >= 0 &&
+									float.TryParse(rollD.text, out float _rollD) && _rollD >= 0 &&
 									int.TryParse(dOffset.text, out int _dOffset)
 									&& _dOffset >= 0)
 					{

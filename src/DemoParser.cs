@@ -240,6 +240,7 @@ public class DemoParser : MonoBehaviour
         vektor = Vector3.zero;
         amp = 0;
         hz = 0;
+        fan = 0;
         animator.enabled = true;
         mode = Mode.DISABLED;
         animator.StopPlayback();
@@ -255,8 +256,10 @@ public class DemoParser : MonoBehaviour
 
         animator.Play("init");
         // The flag is cleared before StopDevice so FixedUpdate stops streaming. Otherwise it would
-        // overwrite the zero packet sent in the callbacks.
+        // overwrite the zero packet sent in the callbacks. The random ride's coroutines end here
+        // too, so a ride started next does not meet them.
         sending = false;
+        StopAllCoroutines();
 
 
 

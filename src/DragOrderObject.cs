@@ -31,6 +31,10 @@ public class DragOrderObject : MonoBehaviour,IPointerEnterHandler, IBeginDragHan
             container.objectBeingDragged = gameObject;
             dragging = true;
         }
+        else
+        {
+            scroll.SendMessage("OnBeginDrag", eventData);
+        }
     }
     public void OnEndDrag(PointerEventData eventData)
     {
@@ -38,6 +42,8 @@ public class DragOrderObject : MonoBehaviour,IPointerEnterHandler, IBeginDragHan
         if (container.objectBeingDragged == gameObject)
             container.objectBeingDragged = null;
         transform.localScale = new Vector3(1, 1, 1);
+        if (!dragging)
+            scroll.SendMessage("OnEndDrag", eventData);
         dragging = false;
         // Every drag end resends the colours, including drags that were only scrolls;
         // PassLedScript must have run first.

@@ -27,6 +27,11 @@ public class PosSender : MonoBehaviour
         client.Send(data, data.Length, endpoint);
     }
 
+    void OnDestroy()
+    {
+        client.Close();
+    }
+
     private string FToS(float f)
     {
         return f.ToString(CultureInfo.InvariantCulture);

@@ -30,7 +30,7 @@ public class TestMode : MonoBehaviour
 		buzzerDisabled.SetActive(!buzzerEnabled);
         wrapper.SetActive(true);
 
-        // Show allows a missing blocker, but Hide does not check for one.
+        // Show and Hide allow a missing blocker.
         if(blocker != null)
         {
             blocker.SetActive(true);
@@ -45,6 +45,9 @@ public class TestMode : MonoBehaviour
 
         wrapper.SetActive(false);
         
-        blocker.SetActive(false);
+        if(blocker != null)
+        {
+            blocker.SetActive(false);
+        }
     }
 }

@@ -52,6 +52,9 @@ public class RideTests
 		Assert.False(app.Find("DemoParser/exit").activeSelf);
 		Assert.Equal(0, app.Find("DemoParser/pitch").GetComponent<UnityEngine.UI.Slider>().value);
 		Assert.Equal(0, app.Find("DemoParser/sFan").GetComponent<UnityEngine.UI.Slider>().value);
+		// the next ride runs without the fan
+		app.Run("DemoParser TestRide");
+		app.Until(() => app.Device.Fan[0] == 0);
 	}
 
 	[Fact]
@@ -70,6 +73,16 @@ public class RideTests
 		Assert.InRange(Math.Abs(t[1]) + Math.Abs(t[2]), 0, 20);
 		Func<string, float, bool> shown = (s, v) => Math.Abs(float.Parse(app.Text("DemoParser/" + s + "/text")) - v) < 0.3f;
 		app.Until(() => shown("pitch", t[1]) && shown("roll", t[2]));
+
+		// stopped within a move, then a test ride: the random moves end with the stop
+		app.Run("DemoParser StopSending");
+		app.Until(() => app.Text("startStopButton/Text") == "START");
+		app.Run("DemoParser TestRide");
+		app.Until(() => app.Device.Status == DeviceStandIn.SIMULATION);
+		PlayerLoop.Run(0.3f);
+		var held = (float[])app.Device.Target.Clone();
+		PlayerLoop.Run(0.5f);
+		Assert.Equal(held, app.Device.Target);
 	}
 
 	[Fact]
@@ -95,22 +108,29 @@ public class RideTests
 		}
 	}
 
-	[Fact]
-	public void SelfTestPassesAndRestoresSettings()
+	[Theory]
+	[InlineData(DeviceType.YAW1)]
+	[InlineData(DeviceType.YAW2)]
+	public void SelfTestPassesAndRestoresSettings(DeviceType type)
 	{
-		using var app = new App();
+		using var app = new App(type);
 		app.Connect();
 		app.Until(() => app.Text("startStopButton/Text") == "START");
 		app.Run("SelfTest Init");
 		Assert.StartsWith("Please remove the shell", app.Text("SelfTest/text"));
 		app.Run("SelfTest Acknowledge");
 		app.Run("DialogScript Yes");
-		app.Until(() => app.Device.Power == 50 && app.Device.Traction[2] == 0);
-		app.Until(() => app.Text("SelfTest/text").Contains("No errors detected"), 40);
+		// traction control is YAW1's
+		app.Until(() => app.Device.Power == 50 && (app.Device.Traction[2] == 0 || type == DeviceType.YAW2));
+		app.Until(() => app.Text("SelfTest/cancelBtn/Text") == "OK", 40);
+		// YAW2 has no encoder and two motor temperatures; the stand-in's YAW2 meets its 12 degree
+		// pitch limit before the direction check, so only YAW1 passes it
+		Assert.DoesNotContain("NO_", app.Text("SelfTest/text"));
+		if (type == DeviceType.YAW1)
+			Assert.Contains("No errors detected", app.Text("SelfTest/text"));
 		Assert.Equal(70, app.Device.Power);
 		Assert.Equal(5, app.Device.Traction[2]);
 		Assert.False(app.Device.CalibrationNeeded);
-		Assert.Equal("OK", app.Text("SelfTest/cancelBtn/Text"));
 		app.Run("SelfTest Close");
 		Assert.False(app.Find("SelfTest").activeSelf);
 	}

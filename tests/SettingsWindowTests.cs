@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Text.RegularExpressions;
@@ -117,6 +118,10 @@ public class SettingsWindowTests
 	public void ParkingShowsAndSavesMillisecondsOrZeroWhenDisabled()
 	{
 		using var app = Connected();
+		var culture = CultureInfo.CurrentCulture;
+		CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+		try
+		{
 		app.Run("ParkWindow Show");
 		app.Until(() => Drop(app, "ParkWindow/time") == "2s");
 		Assert.True(On(app, "enabledToggle"));
@@ -133,6 +138,11 @@ public class SettingsWindowTests
 		app.Run("ParkWindow Show");
 		app.Until(() => app.Find("ParkWindow/yaw").GetComponent<Slider>().value == 90);
 		Assert.False(On(app, "enabledToggle"));
+		}
+		finally
+		{
+			CultureInfo.CurrentCulture = culture;
+		}
 	}
 
 	[Fact]

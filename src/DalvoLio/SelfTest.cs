@@ -83,6 +83,7 @@ namespace DalvoLio
 				return;
 			}
 
+			udpClient?.Close();
 			udpClient = new UdpClient();
 			endPoint = new IPEndPoint(manager.Device.IPAddress, 50010);
 
@@ -139,10 +140,10 @@ namespace DalvoLio
 			{
 				// These checks read state that other handlers set, so they reflect only reports
 				// received during the wait above.
-				if (!TractionControl.ENCODER_OK) {
+				if (!TractionControl.ENCODER_OK && manager.Device.DeviceType == DeviceType.YAW1) {
 					errors.Add(new Error(0, ErrorType.NO_ENCODER));
 				}
-				if (temps.mTemps.Min() <= 0) {
+				if (temps.mTemps.Take(manager.Device.DeviceType == DeviceType.YAW1 ? 3 : 2).Min() <= 0) {
 					errors.Add(new Error(0, ErrorType.NO_TEMP_SENSOR));
 				}
 			}

@@ -17,7 +17,7 @@ namespace DalvoLio
 		[SerializeField] private InputField offsetDecrease;
 		[SerializeField] private Toggle toggle;
 
-		public TRCParams TrcParameters { get; private set; }
+		public TRCParams TrcParameters { get; private set; } = new TRCParams();
 		public static bool ENCODER_OK;
 
 		
@@ -102,13 +102,15 @@ namespace DalvoLio
 
 		/// <summary>
 		/// Expects "min,percent,offsetIncrease,offsetDecrease". Fewer values throw after the
-		/// earlier fields are already overwritten. The values are only shown, not sent, and the
-		/// loader hides either way.
+		/// earlier fields are already overwritten. A failed request is only logged. The values are
+		/// only shown, not sent, and the loader hides either way.
 		/// </summary>
 		IEnumerator OnlineParameters() {
-			UnityWebRequest req = UnityWebRequest.Get(ONLINE_PARAMETERS_URL);
+			using UnityWebRequest req = UnityWebRequest.Get(ONLINE_PARAMETERS_URL);
 			yield return req.SendWebRequest();
 			try {
+				if (req.result != UnityWebRequest.Result.Success)
+					throw new Exception(req.error);
 				string res = req.downloadHandler.text;
 				Debug.Log("Online encoder: " + res);
 				string[] res2 = res.Split(',');
