@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -53,11 +54,12 @@ public class MaintenanceTests
 		using var app = new App(device: false);
 		var listener = new TcpListener(IPAddress.Loopback, 0);
 		listener.Start();
+		int port = ((IPEndPoint)listener.LocalEndpoint).Port;
 		PlayerLoop.Frame();
 		ScreenManager.ChangeScreen(ScreenType.main);
 		var client = app.Find("TCPClient").GetComponent<TCPClient>();
 		PlayerLoop.Frame();
-		client.Connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+		client.Connect("127.0.0.1", port);
 		app.Until(() => listener.Pending());
 		using var peer = listener.AcceptTcpClient();
 		peer.ReceiveTimeout = 2000;
@@ -72,19 +74,19 @@ public class MaintenanceTests
 		Assert.Equal(new byte[] { 9, 8 }, answer);
 		// a chunk read just before a disconnect is handed over once
 		peer.GetStream().Write(new byte[] { 7 });
-		System.Threading.Thread.Sleep(150);
+		Thread.Sleep(150);
 		client.Disconnect();
 		app.Until(() => !client.IsConnected());
 		client.GetMessageFromServer();
-		System.Threading.Thread.Sleep(250);
+		Thread.Sleep(250);
 		Assert.Empty(client.GetMessageFromServer());
 
 		// the server closes the connection: the client notices on sending, then reconnects
-		client.Connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+		client.Connect("127.0.0.1", port);
 		app.Until(client.IsConnected);
 		listener.AcceptTcpClient().Close();
 		app.Until(() => { client.SendMessageToServer(new byte[] { 1 }); return !client.IsConnected(); });
-		client.Connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+		client.Connect("127.0.0.1", port);
 		app.Until(client.IsConnected);
 		listener.Stop();
 	}
