@@ -467,10 +467,10 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 		while (remainingBytes.Count > 0) {
 			byte firstByte = remainingBytes [0];
 			switch (firstByte) {
-			case 0x50:
-			case 0xEA:
-			case 0xE7:
-			case 0xF0:
+			case Commands.SYSTEM_INFO_ID:
+			case Commands.SENSORSTAT_COMMAND_ID:
+			case Commands.GET_ZOH_DATA_ID:
+			case Commands.DEVICE_INFO_ID:
 				// These ids are handed the rest of the buffer, not a slice, and parsing stops there,
 				// so anything after them in the same read is dropped. They must therefore arrive
 				// alone or last.
@@ -682,7 +682,7 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 
 				break;
 
-			case 0xA1:
+			case Commands.START_ID:
 				if (callbackTimeouts.startTimeout != null)
 				{
 					StopCoroutine(callbackTimeouts.startTimeout);
@@ -704,7 +704,7 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 
 				break;
 
-			case 0xA2:
+			case Commands.STOP_ID:
 				if (callbackTimeouts.stopTimeout != null)
 				{
 					StopCoroutine(callbackTimeouts.stopTimeout);
@@ -726,7 +726,7 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 
 				break;
 
-			case 0xA3:
+			case Commands.EXIT_ID:
 				if (callbackTimeouts.exitTimeout != null)
 				{
 					StopCoroutine(callbackTimeouts.exitTimeout);
@@ -914,7 +914,7 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 
 				break;
 
-			case 0xFF:
+			case Commands.MODE_DETAILS_ID:
 				{
 					// 57 bytes: id, mode id, 15-byte name, nine floats for yaw/pitch/roll P, I, D
 					// at 17 to 49, and an int offset at 53.
@@ -947,7 +947,7 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 					break;
 				}
 
-			case 0xA5:
+			case Commands.ERROR_ID:
 				{
 					if (data.Length < 2)
 					{
@@ -975,7 +975,7 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 					break;
 				}
 
-			case 0xFA:
+			case Commands.BUTTON_FEATURES_ID:
 				{
 					if (data.Length < 12)
 					{
@@ -1248,12 +1248,12 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 
     public void GetSensorStatus()
 	{
-		tcpClient.BeginSend(new byte[] { 0xEB });
+		tcpClient.BeginSend(new byte[] { Commands.SENSORSTAT_REQUEST_ID });
 	}
 
 	public void SendCPUTempRequest()
 	{
-		tcpClient.BeginSend(new byte[] { 0xE4 });
+		tcpClient.BeginSend(new byte[] { Commands.CPUINFO_REQUEST_ID });
 	}
 
 	public void ToggleYawLimit () {

@@ -133,7 +133,7 @@ public class DemoParser : MonoBehaviour
         // and every send in FixedUpdate fails and is only logged.
         try
         {
-            endpoint = new IPEndPoint(ConfigManager.Instance().Device.IPAddress, 50010);
+            endpoint = new IPEndPoint(ConfigManager.Instance().Device.IPAddress, YawDevice.UDP_PORT);
         }
         catch
         {

@@ -67,7 +67,7 @@ public class LEDNumWindow : MonoBehaviour
                 sendbuffer[curr + 2] = (byte)(colors[i].b * 255);
                 curr += 3;
             }
-            client.Send(sendbuffer, sendbuffer.Length, ConfigManager.Instance().Device.IPAddress.ToString(), 50010);
+            client.Send(sendbuffer, sendbuffer.Length, ConfigManager.Instance().Device.IPAddress.ToString(), YawDevice.UDP_PORT);
             yield return waitforsec;
         }
     }

@@ -13,7 +13,7 @@ public class NetworkDiscoveryScript : MonoBehaviour
     /// <summary>
     /// Discovery probes are broadcast on port 50010, the same port the LED window sends to.
     /// </summary>
-    IPEndPoint ip = new IPEndPoint(IPAddress.Parse("255.255.255.255"), 50010);
+    IPEndPoint ip = new IPEndPoint(IPAddress.Broadcast, YawDevice.UDP_PORT);
     Dictionary<IPEndPoint, DeviceButton> foundDevices = new Dictionary<IPEndPoint, DeviceButton>();
     [SerializeField]
     GameObject scanButton;

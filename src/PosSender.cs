@@ -12,7 +12,7 @@ public class PosSender : MonoBehaviour
     void OnEnable()
     {
         // Resolved on each enable, so a changed device address is picked up next time.
-        this.endpoint = new IPEndPoint(ConfigManager.Instance().Device.IPAddress, 50010);
+        this.endpoint = new IPEndPoint(ConfigManager.Instance().Device.IPAddress, YawDevice.UDP_PORT);
     }
 
     void FixedUpdate()

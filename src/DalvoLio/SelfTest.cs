@@ -85,7 +85,7 @@ namespace DalvoLio
 
 			udpClient?.Close();
 			udpClient = new UdpClient();
-			endPoint = new IPEndPoint(manager.Device.IPAddress, 50010);
+			endPoint = new IPEndPoint(manager.Device.IPAddress, YawDevice.UDP_PORT);
 
 			state = State.INIT;
 			gameObject.SetActive(true);
