@@ -467,12 +467,12 @@ public class ControlSettingsManager : MonoBehaviour, ControllerModesDelegate
 			var components = newButton.GetComponent<ModeButtonComponents>();
 			components.buttonText.text = name;
 			// item is declared inside the loop, so each lambda captures its own list entry.
-			components.main.onClick.AddListener(new UnityEngine.Events.UnityAction(() => ListItemPressed(item)));
-			components.edit.onClick.AddListener(new UnityEngine.Events.UnityAction(() => ModeConfigOpened(item.id)));
-			components.delete.onClick.AddListener(new UnityEngine.Events.UnityAction(() =>
+			components.main.onClick.AddListener(() => ListItemPressed(item));
+			components.edit.onClick.AddListener(() => ModeConfigOpened(item.id));
+			components.delete.onClick.AddListener(() =>
 			{
 				DialogScript.Instance.Show("DELETE \"" + item.name + "\"?", (s) => { DeleteMode(item.id); }, null);
-			}));
+			});
 		}
 	}
 

@@ -201,8 +201,8 @@ public class HeartbeatManager : MonoBehaviour
                 txt = ConfigManager.Instance().Device.DeviceType == DeviceType.TRACKER ? LocaleDropdown.GetString("notracker") : LocaleDropdown.GetString("nosensor");
                 color = EMERGENCY;
                 parkButton.gameObject.SetActive(false);
-                calibrateButton.interactable = ConfigManager.Instance().Device.DeviceType == DeviceType.TRACKER ? false : true;
-                startStopButton.interactable = ConfigManager.Instance().Device.DeviceType == DeviceType.TRACKER ? false : true;
+                calibrateButton.interactable = ConfigManager.Instance().Device.DeviceType != DeviceType.TRACKER;
+                startStopButton.interactable = ConfigManager.Instance().Device.DeviceType != DeviceType.TRACKER;
                 TRACKER_ONLINE = false;
                 startStopAnim.enabled = true;
                 break;
@@ -225,7 +225,7 @@ public class HeartbeatManager : MonoBehaviour
 
         // These objects are shown only in simulation mode.
         foreach (GameObject g in toEnableWhenStarted)
-            g.SetActive(state == ConfigState.Started ? true : false);
+            g.SetActive(state == ConfigState.Started);
 
         ConfigManager.Instance().SetState(state);
         StatusBar.Instance().ChangeStatus(state);

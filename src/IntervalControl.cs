@@ -48,7 +48,7 @@ public class IntervalControl : MonoBehaviour
 
         if(shouldSend)
         {
-            ConfigManager.Instance().SendIntervalSettings((byte)((5f - telemetrySlider.value)), (byte)udpSlider.value);
+            ConfigManager.Instance().SendIntervalSettings((byte)(5f - telemetrySlider.value), (byte)udpSlider.value);
         }
     }
 

@@ -36,7 +36,7 @@ public class ParkWindow : MonoBehaviour
         this.roll.value = roll;
         // Time arrives in milliseconds and labels are in seconds: 2500 matches "2.5s"; no match
         // gives index -1.
-        this.time.value = this.time.options.FindIndex(i => i.text.Equals(((float)time / 1000).ToString(CultureInfo.InvariantCulture) + "s"));
+        this.time.value = this.time.options.FindIndex(i => i.text.Equals((time / 1000).ToString(CultureInfo.InvariantCulture) + "s"));
     }
 
     public void Show()
@@ -54,7 +54,7 @@ public class ParkWindow : MonoBehaviour
             this.yaw.value, 
             this.pitch.value, 
             this.roll.value, 
-            this.enabledToggle.isOn == true ? 1000.0f * float.Parse(this.time.options[this.time.value].text.Replace("s", ""), CultureInfo.InvariantCulture) : 0.0f,
+            this.enabledToggle.isOn ? 1000.0f * float.Parse(this.time.options[this.time.value].text.Replace("s", ""), CultureInfo.InvariantCulture) : 0.0f,
             false);
     }
 
