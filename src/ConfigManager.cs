@@ -906,9 +906,8 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 				{
 					byte cmid = data[i];
 					string name = GoodStringFromBytes(data, i + 1, 15);
-					ControlModeListItem mode1 = new ControlModeListItem() { id = cmid, name = name };
 
-					controlModes.Add(mode1);
+					controlModes.Add(new ControlModeListItem() { id = cmid, name = name });
 				}
 				controllerModesDelegate.SetCurrentModes(controlModes);
 

@@ -192,9 +192,6 @@ public class DemoParser : MonoBehaviour
         // at a known pose.
         tracker.rotation = Quaternion.Euler(randomDest);
 
-        WaitForSeconds wait = new WaitForSeconds(3f);
-
-
         while (sending)
         {
             // Pitch and roll targets are whole degrees from -35 to 34. Yaw is kept at zero because

@@ -96,12 +96,6 @@ public class LEDScript : MonoBehaviour
 
 		ResetColors();
 
-		string text = "";
-		for (int i = 0; i < data.Length; i++)
-		{
-			text += data[i].ToString();
-		}
-
 		// Incoming data is one byte ahead of the outgoing buffer: data[1] is the count Send writes
 		// at buffer[0], data[32] the effects byte it writes at buffer[31].
 		int childCount = data[1];
@@ -228,9 +222,7 @@ public class LEDScript : MonoBehaviour
 
 	private Color32 RGBtoGRB(Color32 color)
 	{
-		Color32 ngColor = new Color32(color.g, color.r, color.b, 255);
-
-		return ngColor;
+		return new Color32(color.g, color.r, color.b, 255);
 	}
 
 	protected byte ConvertToByte(BitArray bits)

@@ -161,8 +161,6 @@ public class SmartplugDiscovery : MonoBehaviour
 
     public void Ok()
     {
-        IPAddress iPAddress = IPAddress.Loopback;
-        IPAddress.TryParse(ipField.text, out iPAddress);
         // The dropdown option text must match a SmartplugType name exactly, or Enum.Parse throws.
         ConfigManager.Instance().SendSmartplugIP(true, (SmartplugType)Enum.Parse(typeof(SmartplugType), state.options[state.value].text), ipField.text);
         gameObject.SetActive(false);
