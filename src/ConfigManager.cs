@@ -643,15 +643,15 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 		}
 		else if(state != ConfigState.Initial)
 		{
-			string[] data2 = Encoding.ASCII.GetString(data, 1, data.Length - 1).Split(';');
+			string[] heartbeatData = Encoding.ASCII.GetString(data, 1, data.Length - 1).Split(';');
 			// Heartbeats with fewer than five fields are ignored. Field 0 marks a reservation, and
 			// fields 3 and 4 go to the heartbeat manager.
-			if (data2.Length < 5)
+			if (heartbeatData.Length < 5)
 			{
 				return;
 			}
-			var reserved = data2[0] == "RESERVED";
-			heartbeatManager.GotHeartbeat(reserved, data2[3], data2[4]);
+			var reserved = heartbeatData[0] == "RESERVED";
+			heartbeatManager.GotHeartbeat(reserved, heartbeatData[3], heartbeatData[4]);
 			emergencyScreen?.GotSensorStats(DeviceState);
 		}
 	}
@@ -1100,9 +1100,9 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 				{
 					string info = Encoding.ASCII.GetString(data, 1, data.Length - 1);
 					Debug.Log("Got system info " + info);
-					string[] datas = info.Split(';');
+					string[] lines = info.Split(';');
 					systemInfoText.text = "";
-					foreach (var line in datas)
+					foreach (var line in lines)
 					{
 						systemInfoText.text += line + "\n";
 					}
@@ -1708,9 +1708,9 @@ public class ConfigManager : MonoBehaviour, YawTCPClientDelegate, YawUDPClientDe
 		tcpClient.BeginSend(Commands.TELEMETRY_CMD(Commands.TelemetryCommandEnum.Clear));
 	}
 
-	public void SendSmartplugIP(bool set, SmartplugType on = SmartplugType.OFF, string ip = "")
+	public void SendSmartplugIP(bool set, SmartplugType type = SmartplugType.OFF, string ip = "")
 	{
-		tcpClient.BeginSend(Commands.SMARTPLUG(set, on, ip));
+		tcpClient.BeginSend(Commands.SMARTPLUG(set, type, ip));
 	}
 
     public void RegisterAsDebugger(bool enable)

@@ -70,9 +70,9 @@ public class LimitsScreen : MonoBehaviour
     /// </summary>
     public void SetLimitCircles(float yaw)
     {
-        float negCount = 1f - yaw / 180f;
+        float posAmount = 1f - yaw / 180f;
         float fillRot = 180 - yaw;
-        positiveLimitsImage.fillAmount = negCount;
+        positiveLimitsImage.fillAmount = posAmount;
         positiveLimitsImage.rectTransform.localEulerAngles = new Vector3(0, 0, fillRot);
         negativeLimitsImage.fillAmount = 0;
     }

@@ -23,7 +23,7 @@ public class NetworkDiscoveryScript : MonoBehaviour
     GameObject notyet;
     UdpClient udpClient;
     Coroutine disc;
-    private IAsyncResult ar_ = null;
+    private IAsyncResult receiveResult = null;
     [SerializeField]
     RenameDevice renamePanel;
 
@@ -65,9 +65,9 @@ public class NetworkDiscoveryScript : MonoBehaviour
             disc = StartCoroutine(SearchForDevices());
             StartListeningToMessages();
         }
-        catch (Exception ee)
+        catch (Exception e)
         {
-            Debug.LogError("Network error while sending broadcast " + ee);
+            Debug.LogError("Network error while sending broadcast " + e);
             scanButton.SetActive(true);
             return;
         }
@@ -135,7 +135,7 @@ public class NetworkDiscoveryScript : MonoBehaviour
 
     private void StartListeningToMessages()
     {
-        ar_ = udpClient.BeginReceive(Receive, new object());
+        receiveResult = udpClient.BeginReceive(Receive, new object());
     }
 
     /// <summary>
@@ -175,13 +175,13 @@ public class NetworkDiscoveryScript : MonoBehaviour
         if (!message.Contains("YAWDEVICE"))
             return;
 
-        var kvs = message.Split(';');
-        if (kvs.Length < 5)
+        var fields = message.Split(';');
+        if (fields.Length < 5)
             return;
 
-        var devicename = kvs[2];
-        // An unparsable state is not rejected; ds is then left at the enum default.
-        Enum.TryParse(kvs[4], out DeviceButton.DeviceState ds);
+        var devicename = fields[2];
+        // An unparsable state is not rejected; state is then left at the enum default.
+        Enum.TryParse(fields[4], out DeviceButton.DeviceState state);
         // Devices are keyed by sender endpoint, so repeated replies only update that device's
         // state.
         if (!foundDevices.ContainsKey(ipEndPoint))
@@ -193,24 +193,24 @@ public class NetworkDiscoveryScript : MonoBehaviour
             newInstance.SetActive(true);
             var netDeviceComp = newInstance.GetComponent<DeviceButton>();
             // Unknown type strings that still contain YAWDEVICE fall back to YAW1.
-            DeviceType ty = DeviceType.YAW1;
-            switch (kvs[0])
+            DeviceType type = DeviceType.YAW1;
+            switch (fields[0])
             {
                 case "YAWDEVICE":
-                    ty = DeviceType.YAW1;
+                    type = DeviceType.YAW1;
                     break;
                 case "YAWDEVICE2":
-                    ty = DeviceType.YAW2;
+                    type = DeviceType.YAW2;
                     break;
                 default:
                     break;
             }
-            netDeviceComp.Init(this,devicename,ds,ipEndPoint,ty);
+            netDeviceComp.Init(this,devicename,state,ipEndPoint,type);
             foundDevices.Add(ipEndPoint,netDeviceComp);
         }
         else
         {
-            foundDevices[ipEndPoint].Notify(ds);
+            foundDevices[ipEndPoint].Notify(state);
         }
     }
 

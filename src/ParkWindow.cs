@@ -20,7 +20,7 @@ public class ParkWindow : MonoBehaviour
     [SerializeField]
     private Toggle enabledToggle;
 
-    public void GotSetting(float yaw, float pitch, float roll, float time, bool autobrake)
+    public void GotSetting(float yaw, float pitch, float roll, float time, bool autopark)
     {
         if(time > 0)
         {

@@ -166,11 +166,11 @@ public class SmartplugDiscovery : MonoBehaviour
         gameObject.SetActive(false);
     }
 
-    public void SmartplugData(SmartplugType on, string ip)
+    public void SmartplugData(SmartplugType type, string ip)
     {
         // Assumes dropdown indices follow the enum's numeric values.
-        state.value = (int)on;
-        Debug.Log($"SMartplug type: {on}, ip : {ip}");
+        state.value = (int)type;
+        Debug.Log($"SMartplug type: {type}, ip : {ip}");
         // Blank or whitespace-only addresses are shown as "None".
         pairedIP.text = ip.Trim() == string.Empty ? "None" : ip;
     }

@@ -115,24 +115,24 @@ namespace DalvoLio
 			cancelBtn.gameObject.SetActive(false);
 			Debug.Log("STARTING SELFTEST");
 			var errors = new List<Error>();
-			var Wait = new WaitForSeconds(2);
+			var wait = new WaitForSeconds(2);
 
 			text.text = "Calibrating device before testing..";
 
 			// Disable bowl model
 			bowl.enabled = false;
-			yield return Wait;
+			yield return wait;
 
 			// Turn off traction control
 			manager.SendTractionControlSettings(trc.TrcParameters.min, trc.TrcParameters.percent, 0 , trc.TrcParameters.offsetDecrease);
-			yield return Wait;
+			yield return wait;
 
 			// Set the power slider to 50%
 			maxPower.value = 50f;
-			yield return Wait;
+			yield return wait;
 
 			manager.Calibrate(true);
-			yield return Wait;
+			yield return wait;
 
 			// Check peripherals
 			text.text = "Checking peripherals";
@@ -156,7 +156,7 @@ namespace DalvoLio
 
 				// Pitch
 				SendData(50, 0, 0);
-				yield return Wait;
+				yield return wait;
 				// Take a snapshot, because the parser keeps overwriting motorSpeeds as messages
 				// arrive.
 				udpParser.motorSpeeds.CopyTo(speeds, 0);
@@ -174,12 +174,12 @@ namespace DalvoLio
 				}
 
 				SendData(0, 0, 0);
-				yield return Wait;
+				yield return wait;
 
 				// Yaw
 
 				SendData(0, 30, 0);
-				yield return Wait;
+				yield return wait;
 				udpParser.motorSpeeds.CopyTo(speeds, 0);
 				// The yaw check passes only when motors 1 and 3 each report at least 30 and motor
 				// 2 at most 5 in magnitude. For example, speeds {40, 2, -35} pass, while {40, 20,
@@ -189,7 +189,7 @@ namespace DalvoLio
 				}
 
 				SendData(0, 0, 0);
-				yield return Wait;
+				yield return wait;
 				manager.StopDevice();
 			}
 
@@ -198,13 +198,13 @@ namespace DalvoLio
 			text.text = "Restoring device settings..";
 
 			bowl.enabled = false;
-			yield return Wait;
+			yield return wait;
 
 			manager.SendTractionControlSettings(trc.TrcParameters.min, trc.TrcParameters.percent, offsetInBefore, trc.TrcParameters.offsetDecrease);
-			yield return Wait;
+			yield return wait;
 
 			maxPower.value = powerBefore;
-			yield return Wait;
+			yield return wait;
 
 			Result(errors);
 		}

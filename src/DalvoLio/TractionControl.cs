@@ -113,11 +113,11 @@ namespace DalvoLio
 					throw new Exception(req.error);
 				string res = req.downloadHandler.text;
 				Debug.Log("Online encoder: " + res);
-				string[] res2 = res.Split(',');
-				minPWM.text = res2[0];
-				percent.text = res2[1];
-				offsetIncrease.text = res2[2];
-				offsetDecrease.text = res2[3];
+				string[] values = res.Split(',');
+				minPWM.text = values[0];
+				percent.text = values[1];
+				offsetIncrease.text = values[2];
+				offsetDecrease.text = values[3];
 			}
 			catch (Exception err) {
 				Debug.LogError("cannot download encoder profile: " + err);

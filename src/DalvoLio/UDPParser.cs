@@ -118,49 +118,49 @@ namespace DalvoLio
 				// pitch and roll; 7, 9, 11 game yaw, pitch and roll; 13 speeds; 15 pwms; 17 debug
 				// text.
 				string[] sArray = message.Split('[', ']');
-				float euler;
+				float yaw;
 
 				// All three values must parse in invariant culture, or the previous position
 				// stays.
-				if (float.TryParse(sArray[1], NumberStyles.Any, CultureInfo.InvariantCulture, out euler)
-					&& float.TryParse(sArray[3], NumberStyles.Any, CultureInfo.InvariantCulture, out float euler2)
-					&& float.TryParse(sArray[5], NumberStyles.Any, CultureInfo.InvariantCulture, out float euler3)) {
+				if (float.TryParse(sArray[1], NumberStyles.Any, CultureInfo.InvariantCulture, out yaw)
+					&& float.TryParse(sArray[3], NumberStyles.Any, CultureInfo.InvariantCulture, out float pitch)
+					&& float.TryParse(sArray[5], NumberStyles.Any, CultureInfo.InvariantCulture, out float roll)) {
 					sim_pitch = sArray[3];
 					sim_yaw = sArray[1];
 					sim_roll = sArray[5];
 
 					// Stored as x pitch, y yaw, z roll.
-					eulerAnglesVector_sim.z = euler3;
-					eulerAnglesVector_sim.y = euler;
-					eulerAnglesVector_sim.x = euler2;
+					eulerAnglesVector_sim.z = roll;
+					eulerAnglesVector_sim.y = yaw;
+					eulerAnglesVector_sim.x = pitch;
 
 					config.Device.ActualPosition = eulerAnglesVector_sim;
 				}
 
-				if (float.TryParse(sArray[7], NumberStyles.Any, CultureInfo.InvariantCulture, out euler)
-					&& float.TryParse(sArray[9], NumberStyles.Any, CultureInfo.InvariantCulture, out euler2)
-					&& float.TryParse(sArray[11], NumberStyles.Any, CultureInfo.InvariantCulture, out euler3)) {
+				if (float.TryParse(sArray[7], NumberStyles.Any, CultureInfo.InvariantCulture, out yaw)
+					&& float.TryParse(sArray[9], NumberStyles.Any, CultureInfo.InvariantCulture, out pitch)
+					&& float.TryParse(sArray[11], NumberStyles.Any, CultureInfo.InvariantCulture, out roll)) {
 					game_pitch = sArray[9];
 					game_yaw = sArray[7];
 					game_roll = sArray[11];
 
-					eulerAnglesVector_game.x = euler2;
-					eulerAnglesVector_game.y = euler;
-					eulerAnglesVector_game.z = euler3;
+					eulerAnglesVector_game.x = pitch;
+					eulerAnglesVector_game.y = yaw;
+					eulerAnglesVector_game.z = roll;
 				}
 
 				speedString = sArray[13];
-				string[] sArray3 = speedString.Split(',');
+				string[] speedValues = speedString.Split(',');
 				for (int i = 0; i < 3; ++i) {
 					// A failed parse writes 0, which SelfTest reports as ZERO_SPEED. Fewer than
 					// three values throw, leaving pwms and the later fields unchanged.
-					float.TryParse(sArray3[i], NumberStyles.Any, CultureInfo.InvariantCulture, out motorSpeeds[i]);
+					float.TryParse(speedValues[i], NumberStyles.Any, CultureInfo.InvariantCulture, out motorSpeeds[i]);
 				}
 				pwmString = sArray[15];
-				string[] sArray2 = pwmString.Split(',');
+				string[] pwmValues = pwmString.Split(',');
 
 				for (int i = 0; i < 3; ++i) {
-					float.TryParse(sArray2[i], NumberStyles.Any, CultureInfo.InvariantCulture, out pwms[i]);
+					float.TryParse(pwmValues[i], NumberStyles.Any, CultureInfo.InvariantCulture, out pwms[i]);
 				}
 
 				debugText = sArray[17];
@@ -178,49 +178,49 @@ namespace DalvoLio
 		private void ParseYAW1(string message) {
 			if (message.StartsWith("SY[") && message.EndsWith("]") && config.State != ConfigState.Initial && config.Device != null) {
 				string[] sArray = message.Split('[', ']');
-				float euler;
+				float yaw;
 
-				if (float.TryParse(sArray[1], NumberStyles.Any, CultureInfo.InvariantCulture, out euler)
-					&& float.TryParse(sArray[3], NumberStyles.Any, CultureInfo.InvariantCulture, out float euler2)
-					&& float.TryParse(sArray[5], NumberStyles.Any, CultureInfo.InvariantCulture, out float euler3)) {
+				if (float.TryParse(sArray[1], NumberStyles.Any, CultureInfo.InvariantCulture, out yaw)
+					&& float.TryParse(sArray[3], NumberStyles.Any, CultureInfo.InvariantCulture, out float pitch)
+					&& float.TryParse(sArray[5], NumberStyles.Any, CultureInfo.InvariantCulture, out float roll)) {
 					sim_pitch = sArray[3];
 					sim_yaw = sArray[1];
 					sim_roll = sArray[5];
 
-					eulerAnglesVector_sim.z = euler3;
-					eulerAnglesVector_sim.y = euler;
-					eulerAnglesVector_sim.x = euler2;
+					eulerAnglesVector_sim.z = roll;
+					eulerAnglesVector_sim.y = yaw;
+					eulerAnglesVector_sim.x = pitch;
 
 					config.Device.ActualPosition = eulerAnglesVector_sim;
 				}
 
-				if (float.TryParse(sArray[7], NumberStyles.Any, CultureInfo.InvariantCulture, out euler)
-					&& float.TryParse(sArray[9], NumberStyles.Any, CultureInfo.InvariantCulture, out euler2)
-					&& float.TryParse(sArray[11], NumberStyles.Any, CultureInfo.InvariantCulture, out euler3)) {
+				if (float.TryParse(sArray[7], NumberStyles.Any, CultureInfo.InvariantCulture, out yaw)
+					&& float.TryParse(sArray[9], NumberStyles.Any, CultureInfo.InvariantCulture, out pitch)
+					&& float.TryParse(sArray[11], NumberStyles.Any, CultureInfo.InvariantCulture, out roll)) {
 					game_pitch = sArray[9];
 					game_yaw = sArray[7];
 					game_roll = sArray[11];
 
-					eulerAnglesVector_game.x = euler2;
-					eulerAnglesVector_game.y = euler;
-					eulerAnglesVector_game.z = euler3;
+					eulerAnglesVector_game.x = pitch;
+					eulerAnglesVector_game.y = yaw;
+					eulerAnglesVector_game.z = roll;
 				}
 
 				speedString = sArray[13];
 				// Only the first line is used. Columns are split on two or more whitespace
 				// characters, and the speed is the part before '_', so "12_a  -3_b  40_c" gives
 				// 12, -3, 40.
-				string[] sArray3 = Regex.Split(speedString.Split('\n')[0], @"\s{2,}");
-				float.TryParse(sArray3[0].Split('_')[0], NumberStyles.Any, CultureInfo.InvariantCulture, out motorSpeeds[0]);
-				float.TryParse(sArray3[1].Split('_')[0], NumberStyles.Any, CultureInfo.InvariantCulture, out motorSpeeds[1]);
-				float.TryParse(sArray3[2].Split('_')[0], NumberStyles.Any, CultureInfo.InvariantCulture, out motorSpeeds[2]);
+				string[] speedValues = Regex.Split(speedString.Split('\n')[0], @"\s{2,}");
+				float.TryParse(speedValues[0].Split('_')[0], NumberStyles.Any, CultureInfo.InvariantCulture, out motorSpeeds[0]);
+				float.TryParse(speedValues[1].Split('_')[0], NumberStyles.Any, CultureInfo.InvariantCulture, out motorSpeeds[1]);
+				float.TryParse(speedValues[2].Split('_')[0], NumberStyles.Any, CultureInfo.InvariantCulture, out motorSpeeds[2]);
 
 				pwmString = sArray[15];
 				// An empty separator array splits on whitespace. A fourth token overruns pwms and
 				// throws.
-				string[] sArray2 = pwmString.Split(new char[0], StringSplitOptions.RemoveEmptyEntries);
-				for (int i = 0; i < sArray2.Length; ++i) {
-					float.TryParse(sArray2[i], NumberStyles.Any, CultureInfo.InvariantCulture, out pwms[i]);
+				string[] pwmValues = pwmString.Split(new char[0], StringSplitOptions.RemoveEmptyEntries);
+				for (int i = 0; i < pwmValues.Length; ++i) {
+					float.TryParse(pwmValues[i], NumberStyles.Any, CultureInfo.InvariantCulture, out pwms[i]);
 				}
 
 				// Index 19 is read only for YAW1.
