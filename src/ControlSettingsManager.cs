@@ -355,12 +355,12 @@ public class ControlSettingsManager : MonoBehaviour, ControllerModesDelegate
 		yawP.text = mode.yawP.ToString();
 		yawI.text = mode.yawI.ToString();
 		yawD.text = mode.yawD.ToString();
-		pitchP.text = mode.pitchP.ToString(); ;
-		pitchI.text = mode.pitchI.ToString(); ;
-		pitchD.text = mode.pitchD.ToString(); ;
-		rollP.text = mode.rollP.ToString(); ;
-		rollI.text = mode.rollI.ToString(); ;
-		rollD.text = mode.rollD.ToString(); ;
+		pitchP.text = mode.pitchP.ToString();
+		pitchI.text = mode.pitchI.ToString();
+		pitchD.text = mode.pitchD.ToString();
+		rollP.text = mode.rollP.ToString();
+		rollI.text = mode.rollI.ToString();
+		rollD.text = mode.rollD.ToString();
 		dOffset.text = mode.dOffset.ToString();
 	}
 
@@ -399,12 +399,12 @@ public class ControlSettingsManager : MonoBehaviour, ControllerModesDelegate
 		yawP.text = "";
 		yawI.text = "";
 		yawD.text = "";
-		pitchP.text = ""; ;
-		pitchI.text = ""; ;
-		pitchD.text = ""; ;
-		rollP.text = ""; ;
-		rollI.text = ""; ;
-		rollD.text = ""; ;
+		pitchP.text = "";
+		pitchI.text = "";
+		pitchD.text = "";
+		rollP.text = "";
+		rollI.text = "";
+		rollD.text = "";
 		dOffset.text = "";
 	}
 

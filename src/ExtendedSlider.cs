@@ -67,7 +67,6 @@ public class ExtendedSlider : MonoBehaviour, IPointerUpHandler
             SliderComponent.fillRect.anchorMin = new Vector2(Mathf.Clamp(SliderComponent.handleRect.anchorMin.x, 0, 0.5f), 0);
             SliderComponent.fillRect.anchorMax = new Vector2(Mathf.Clamp(SliderComponent.handleRect.anchorMin.x, 0.5f, 1), 1);
         }
-        Input.GetMouseButtonUp(0);
     }
 
     public void AddValue(float v)

@@ -27,7 +27,6 @@ public class NetworkDiscoveryScript : MonoBehaviour
     [SerializeField]
     RenameDevice renamePanel;
 
-    [SerializeField]
     private void OnEnable()
     {
         // Discovery starts 0.2 s after enabling rather than inside OnEnable.

@@ -59,7 +59,6 @@ namespace UnityEngine
 	public static class Input
 	{
 		public static Gyroscope gyro { get; } = new Gyroscope();
-		public static bool GetMouseButtonUp(int button) => false;
 	}
 
 	public class Gyroscope
